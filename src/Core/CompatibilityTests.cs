@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
 using GarnoRel.Recorder.Collection;
-using GarnoRel.Recorder.Reports;
 
 namespace GarnoRel.Recorder.Core;
 

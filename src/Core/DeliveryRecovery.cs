@@ -1,7 +1,6 @@
 using System.IO;
 using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
-using GarnoRel.Recorder.Reports;
 
 namespace GarnoRel.Recorder.Core;
 

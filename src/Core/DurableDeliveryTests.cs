@@ -266,7 +266,7 @@ internal static class DurableDeliveryTests
         await File.WriteAllBytesAsync(game, new byte[321]);
         var start = DateTimeOffset.UtcNow.AddDays(-3);
         var fresh = new DeliveryStore(Path.Combine(scratch, "uncertain"),
-            timeSource: new FixedTime(start));
+            clock: new FixedTime(start));
         using var retryHandler = new Handler
         {
             RefusePost = true, Expires = DateTimeOffset.UtcNow.AddDays(30)
@@ -314,7 +314,7 @@ internal static class DurableDeliveryTests
         // Moving this store's clock five days ahead must not let a 35-day expiry through or change
         // the stored ConfirmedAt.
         var later = new DeliveryStore(Path.Combine(scratch, "uncertain"),
-            timeSource: new FixedTime(DateTimeOffset.UtcNow.AddDays(5)));
+            clock: new FixedTime(DateTimeOffset.UtcNow.AddDays(5)));
         assert(await Reject<InvalidDataException>(() => Task.FromResult(
                 later.Confirm(delayed.Entry, DateTimeOffset.UtcNow.AddDays(35))))
             && reopened.Latest()?.Entry.ConfirmedAt == confirmedAt,

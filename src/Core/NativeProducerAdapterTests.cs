@@ -257,7 +257,8 @@ internal static class NativeProducerAdapterTests
                     new DateTimeOffset(recorder.StartTime.ToUniversalTime())
                 ),
                 "GarnoRel-" + Guid.NewGuid().ToString("N"),
-                _ => Interlocked.Increment(ref frames)
+                _ => Interlocked.Increment(ref frames),
+                CancellationToken.None
             );
             // This waits at most 3 seconds for the first frame. The check then requires exactly
             // one frame and no rejected rows.

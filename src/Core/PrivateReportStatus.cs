@@ -19,4 +19,4 @@ internal sealed record NativeReport(string Title, string Detail, string Game,
 }
 
 internal sealed record PrivateReportStatus(string State, TimeSpan RetryAfter,
-    DateTimeOffset? ExpiresAt, NativeReport Report);
+    DateTimeOffset? ExpiresAt = null, NativeReport? Report = null);

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Windows;
 using GarnoRel.Recorder.Collection;
-using GarnoRel.Recorder.Export;
 using GarnoRel.Recorder.UI;
 
 namespace GarnoRel.Recorder.Core;
@@ -174,8 +173,8 @@ public sealed class RecorderController
                 // The PresentMon capture is sized 120 seconds longer than the recording, e.g. 720
                 // s for a 600 s session. Frames that arrive before a writer is published are
                 // dropped by the null-conditional call.
-                var prepared = await new GamePreparation(capturePath: null, work: null, delay: null,
-                    captureFactory: () => new PresentMonCapture(null, requestedSeconds + 120), null, null).WaitAsync(target,
+                var prepared = await new GamePreparation(null, null, null,
+                    create: () => new PresentMonCapture(null, requestedSeconds + 120), null, null).WaitAsync(target,
                     frame => Volatile.Read(ref _writer)?.Frame(frame),
                     message => State("Waiting for game", message), cancellationToken);
                 target = prepared.Target;

@@ -18,11 +18,11 @@ internal static class SingleClickTransferTests
 
         using var handler=new Handler();
         using var http=new HttpClient(handler);
-        var first=await SingleClickTransfer.SendCoreAsync(origin,http,game,check,_=>{},ct:CancellationToken.None,application:false);
+        var first=await SingleClickTransfer.SendCoreAsync(origin,http,game,check,_=>{},token:CancellationToken.None,allowReview:false);
         var id=handler.Id;var key=handler.Key;
         // The second call is a retry through the same handler; the handler must see the first
         // call's delivery id and key again.
-        var second=await SingleClickTransfer.SendCoreAsync(origin,http,game,check,_=>{},ct:CancellationToken.None,application:false);
+        var second=await SingleClickTransfer.SendCoreAsync(origin,http,game,check,_=>{},token:CancellationToken.None,allowReview:false);
         assert(handler.BothFiles&&handler.KnownLength&&handler.Uploads==2,"single_click_sends_both_files_with_known_length_without_approval");
         assert(id==handler.Id&&key==handler.Key&&first.Id==second.Id,"single_click_retry_reuses_bundle_identity_and_access_key");
         // A URI fragment is not sent in HTTP requests, so the key must appear only there and not
@@ -37,7 +37,7 @@ internal static class SingleClickTransferTests
             using var reject=new Handler{WrongService=wrongService,PartialReceipt=!wrongService};
             using var rejectHttp=new HttpClient(reject);
             var rejected=false;
-            try{await SingleClickTransfer.SendCoreAsync(origin,rejectHttp,game,check,_=>{},ct:CancellationToken.None,application:false);}
+            try{await SingleClickTransfer.SendCoreAsync(origin,rejectHttp,game,check,_=>{},token:CancellationToken.None,allowReview:false);}
             catch(InvalidDataException){rejected=true;}
             assert(rejected&&(!wrongService||reject.Uploads==0),wrongService?"single_click_wrong_service_never_receives_files":"single_click_requires_acknowledgement_of_both_results");
         }
@@ -51,7 +51,7 @@ internal static class SingleClickTransferTests
         var canceled=false;
         try
         {
-            await SingleClickTransfer.SendCoreAsync(origin,cancelHttp,game,check,_=>{},ct:cancel.Token,application:false);
+            await SingleClickTransfer.SendCoreAsync(origin,cancelHttp,game,check,_=>{},token:cancel.Token,allowReview:false);
         }
         catch(OperationCanceledException)
         {

@@ -4,8 +4,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
-using GarnoRel.Recorder.Library;
-using GarnoRel.Windows;
 
 namespace GarnoRel.Recorder.Core;
 
