@@ -73,7 +73,7 @@ internal static class CaptureEvidenceTests
             AcquisitionTiming neverPolled = new();
             var empty = JsonSerializer.SerializeToElement<object>(
                 neverPolled.Report, RecorderJson.Options);
-            assert(empty.GetProperty("observed_max_poll_gap_ticks").ValueKind
+            assert(empty.GetProperty("maximum_foreground_local_call_gap100ns").ValueKind
                 == JsonValueKind.Null,
                 "acquisition_no_poll_is_unknown_not_zero");
             neverPolled.Poll(100);
@@ -85,9 +85,9 @@ internal static class CaptureEvidenceTests
                 neverPolled.Report, RecorderJson.Options);
             // Poll gaps are 100 and 550, so the maximum is 550. Batch spans are 30 and 150, so the
             // maximum is 150. Freshness stays null because no sensor age is ever supplied.
-            assert(measured.GetProperty("observed_max_poll_gap_ticks").GetInt64() == 550
-                && measured.GetProperty("observed_max_sensor_batch_span_ticks").GetInt64() == 150
-                && measured.GetProperty("physical_sensor_freshness_bound_ticks").ValueKind
+            assert(measured.GetProperty("maximum_foreground_local_call_gap100ns").GetInt64() == 550
+                && measured.GetProperty("maximum_event_batch_span100ns").GetInt64() == 150
+                && measured.GetProperty("maximum_foreground_passive_physical_gap100ns").ValueKind
                     == JsonValueKind.Null,
                 "acquisition_measures_delay_without_inventing_sensor_freshness");
 
@@ -102,7 +102,7 @@ internal static class CaptureEvidenceTests
             // Every successful read is timestamped at its own completion, and
             // the gap is measured between those completions.
             assert(first == (42, 250) && second == (43, 900)
-                && fgReport.GetProperty("observed_max_poll_gap_ticks").GetInt64() == 650,
+                && fgReport.GetProperty("maximum_foreground_local_call_gap100ns").GetInt64() == 650,
                 "foreground_timestamp_and_gap_use_query_completion_not_earlier_loop_time");
         }
         finally

@@ -163,13 +163,13 @@ internal static class SensorValuePolicyTests
             // (-123456 and 101). In the collector pass these rows arrive already marked failed, so
             // the writer must still count each one only once.
             assert(writer.SensorSampleCount == rows.Count &&
-                report.GetProperty("failed_samples").GetInt64() == cases.Count(c => c.Failure != null) + 2,
+                report.GetProperty("rejected_rows").GetInt64() == cases.Count(c => c.Failure != null) + 2,
                 "sensor_numeric_writer_scope_and_once_only_failure_count_" + name);
             // The writer has been finished and exported by now. Sending another rejected sample
             // must leave both counts unchanged.
             writer.Sensors([invalid with { TimestampQpc = timing.AnchorQpc }]);
             report = System.Text.Json.JsonSerializer.SerializeToElement(writer.ValueValidationReport, RecorderJson.Options);
-            report = report.GetProperty("failed_samples");
+            report = report.GetProperty("rejected_rows");
             assert(writer.SensorSampleCount == rows.Count &&
                 report.GetInt64() == cases.Count(c => c.Failure != null) + 2, "sensor_numeric_closed_writer_does_not_count_rejected_samples_" + name);
         }
