@@ -60,7 +60,7 @@ internal static class DxgiInventoryProducer
         public uint VendorId, DeviceId, SubsysId, Revision; public nuint DedicatedVideoMemory, DedicatedSystemMemory, SharedSystemMemory;
         public uint LuidLow; public int LuidHigh; public uint Flags;
     }
-    private sealed class Native : IDxgiInventoryApi
+    internal sealed class Native : IDxgiInventoryApi
     {
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate int Enum(IntPtr self, uint index, out IntPtr adapter);

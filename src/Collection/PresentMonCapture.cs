@@ -101,6 +101,19 @@ public sealed partial class PresentMonCapture : IFrameCapture, IAsyncDisposable
     {
     }
 
+    internal PresentMonCapture(string binary, int maximumCaptureSeconds, string? ownerProducerSha256, bool windowRetention, bool adapterEvidence)
+    {
+        _binary = binary;
+        MaximumCaptureSeconds = maximumCaptureSeconds;
+        _ownerProducerSha256 = ownerProducerSha256;
+        _windowRetention = windowRetention;
+        _adapterEvidence = adapterEvidence;
+        // QPC values in the owner receipts compare only within one boot; the boot's start, to the
+        // second, names that scope.
+        _ownerBootScope = ownerProducerSha256 is null ? null
+            : DateTimeOffset.UtcNow.AddMilliseconds(-Environment.TickCount64).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+    }
+
     public async Task StartAsync(TargetProcess target, string sessionName, Action<FrameRecord> onFrame, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();

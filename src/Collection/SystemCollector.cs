@@ -23,9 +23,10 @@ public static class SystemCollector
         return ("Unavailable", null);
     }
 
-    public static DeviceSnapshot Read()
+    public static DeviceSnapshot Read() => Read(MachineScanner.Scan());
+
+    internal static DeviceSnapshot Read(MachineScan scan)
     {
-        var scan = MachineScanner.Scan();
         // Takes the first Ok fact with the key; a missing or non-Ok fact gives "Unavailable".
         string FactValue(string id) => scan.Facts.FirstOrDefault(by => by.Key == id && by.Status == FactStatus.Ok)?.Value ?? "Unavailable";
         var memory = new List<object>(); var display = new List<object>();
@@ -64,8 +65,8 @@ public static class SystemCollector
         var telemetry = new
         {
             cpu = System.Linq.Enumerable.Select(scan.Facts, f => new { key = f.Key, value = f.Value, unit = f.Unit, status = f.Status.ToString().ToLowerInvariant(), api = f.Api }),
-            gpu = System.Linq.Enumerable.Select(scan.Gpus, g => new { adapterName = g.Description, vendorId = g.VendorId, deviceId = g.DeviceId, dedicatedVramBytes = g.DedicatedVideoMemoryBytes, sharedMemoryBytes = g.SharedSystemMemoryBytes, source = "DXGI/IDXGIAdapter1.GetDesc1", status = "ok" }),
-            display = System.Linq.Enumerable.Select(scan.Displays, d => new { name = d.FriendlyName, width = d.Width, height = d.Height, refreshNumerator = d.RefreshNumerator, refreshDenominator = d.RefreshDenominator, primary = d.IsPrimary, source = "QueryDisplayConfig(QDC_ONLY_ACTIVE_PATHS)", status = "ok" }),
+            gpus = System.Linq.Enumerable.Select(scan.Gpus, g => new { name = g.Description, vendorId = g.VendorId, deviceId = g.DeviceId, dedicatedVramBytes = g.DedicatedVideoMemoryBytes, sharedMemoryBytes = g.SharedSystemMemoryBytes, source = "DXGI/IDXGIAdapter1.GetDesc1", status = "ok" }),
+            displays = System.Linq.Enumerable.Select(scan.Displays, d => new { name = d.FriendlyName, width = d.Width, height = d.Height, refreshNumerator = d.RefreshNumerator, refreshDenominator = d.RefreshDenominator, primary = d.IsPrimary, source = "QueryDisplayConfig(QDC_ONLY_ACTIVE_PATHS)", status = "ok" }),
             memory,
             displayDrivers = display,
             readerFailures = scan.ReaderFailures,

@@ -66,7 +66,7 @@ public static class CommandLine
     private static async Task<object> CompatibilityAsync(string root)
     {
         var report = await CompatibilityCheck.RunAsync(root);
-        return new { ok = true, mode = "local_sensor_compatibility_report", path = report.Path, summary = report.Summary, commit = BuildInfo.Commit, diskSensorBenchmark = false, gameCaptured = false, systemModified = false };
+        return new { ok = true, mode = "local_sensor_compatibility_report", path = report.Path, summary = report.Summary, commit = BuildInfo.Commit, synthetic = false, diskSensorBenchmark = false, gameCaptured = false, systemModified = false };
     }
 
     private static async Task<object> SensorSmokeAsync(string root)

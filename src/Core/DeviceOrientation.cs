@@ -51,6 +51,55 @@ namespace GarnoRel.Recorder.Core
 
     public static class Recovery
     {
+        /// <summary>
+        /// Saves every recording under dataRoot/sessions that has no exported.json yet, and returns
+        /// how many were saved. One that never finished is first cut back to its complete rows
+        /// inside the requested duration, and its manifest takes its end, duration and counts from
+        /// those rows.
+        /// </summary>
+        internal static async Task<int> RecoverAsync(string dataRoot, string destination)
+        {
+            string sessions = Path.Combine(dataRoot, "sessions");
+            if (!Directory.Exists(sessions))
+            {
+                return 0;
+            }
+
+            int recovered = 0;
+            foreach (string directory in Directory.GetDirectories(sessions))
+            {
+                string manifestPath = Path.Combine(directory, "session.json");
+                // A folder without session.json was left before the writer committed anything.
+                if (File.Exists(Path.Combine(directory, "exported.json")) || !File.Exists(manifestPath))
+                {
+                    continue;
+                }
+
+                SessionManifest manifest = JsonSerializer.Deserialize<SessionManifest>(await File.ReadAllTextAsync(manifestPath), RecorderJson.Options);
+                // FinishAsync replaces the crash_recovery reason, so a finished recording whose
+                // export failed keeps its manifest and is only exported.
+                if (manifest.EndReason == "crash_recovery")
+                {
+                    ClockMetadata timing = manifest.Timing;
+                    double limit = manifest.RequestedDurationSeconds;
+                    var frames = RepairCsv(Path.Combine(directory, "frames.csv"), "CPUStartQPC", timing, limit);
+                    var sensors = RepairCsv(Path.Combine(directory, "sensors.csv"), "timestamp_qpc", timing, limit);
+                    var events = RepairCsv(Path.Combine(directory, "events.csv"), "timestamp_qpc", timing, limit);
+                    long end = Math.Max(frames.LastQpc, Math.Max(sensors.LastQpc, events.LastQpc));
+                    timing.RecordingEndQpc = end;
+                    manifest.EndedUtc = timing.Utc(end);
+                    manifest.DurationSeconds = timing.Elapsed(end);
+                    manifest.FrameCount = frames.Rows;
+                    manifest.SensorSampleCount = sensors.Rows;
+                    SessionWriter.WriteJsonAtomic(manifestPath, manifest);
+                }
+
+                await SessionWriter.ExportAsync(directory, manifest, destination);
+                recovered++;
+            }
+            return recovered;
+        }
+
         private static (long Rows, long LastQpc) RepairCsv(string path, string timeColumn, ClockMetadata timing, double requestedSeconds)
         {
             if (!File.Exists(path))

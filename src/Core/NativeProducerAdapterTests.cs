@@ -307,13 +307,13 @@ internal static class NativeProducerAdapterTests
                 RecorderJson.Options
             );
             Check(
-                payload.RootElement.GetProperty("wire").ValueKind == JsonValueKind.Object,
+                payload.RootElement.GetProperty("final_counters").ValueKind == JsonValueKind.Object,
                 "recorder_retains_receipt_for_requested_or_natural_stop_" + fault
             );
             if (fault == 184)
             {
                 Check(
-                    payload.RootElement.GetProperty("wire").GetProperty("gpu_retention")
+                    payload.RootElement.GetProperty("final_counters").GetProperty("gpu_retention")
                         .GetProperty("in_window").GetProperty("retained").GetInt32() > 0,
                     "recorder_controller_window_transport_reaches_native_retention"
                 );

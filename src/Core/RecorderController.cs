@@ -50,6 +50,7 @@ public sealed class RecorderController
         return true;
     }
     internal TargetProcess? PreferredTarget => _preferredTarget;
+    internal string DesktopPath => _desktopPath; internal string DataRoot => _dataRoot;
     private RecorderView? _preview;
     internal void SetUiTestPreview(RecorderView view) { _preview = view; Changed?.Invoke(); }
     public DeviceSnapshot? Device { get; private set; }
@@ -114,7 +115,7 @@ public sealed class RecorderController
                 warmup = await Task.Run(SampleSensors);
                 // The earlier Details are wrapped together with the recorder's hardware catalog,
                 // not replaced.
-                Device = Device with { Details = new { Device.Details, RecorderHardware = _sensors.HardwareCatalog } };
+                Device = Device with { Details = new { windows = Device.Details, RecorderHardware = _sensors.HardwareCatalog } };
             }
             DashboardDevices = _testEnvironment?.StartupHardware ?? _sensors?.HardwareCatalog ?? Array.Empty<HardwareDescriptor>();
             DashboardAdapters = SensorDashboard.WindowsGpus(Device);
@@ -230,11 +231,11 @@ public sealed class RecorderController
                     if (writer.Failure != null || writer.OverflowCount > 0) { reason = "write_failed"; break; }
                     var foreground = foregroundAccounting.ReadForeground(
                         () => TargetDiscovery.ForegroundPid, Stopwatch.GetTimestamp);
-                    var knownNow = foreground.pid == target.Pid;
+                    var knownNow = foreground.Value == target.Pid;
                     // foregroundWasKnown starts null, so the first pass always logs the foreground
                     // state. After that, an event is written only when the state changes.
                     if (foregroundWasKnown != knownNow)
-                    { writer.Event("foreground_target", knownNow ? "true" : "false", foreground.qpc);
+                    { writer.Event("foreground_target", knownNow ? "true" : "false", foreground.Qpc);
                       foregroundWasKnown = knownNow; }
                     // Sensors are sampled at most once per second. The loop itself polls every 100
                     // ms.

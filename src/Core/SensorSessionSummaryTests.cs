@@ -61,8 +61,9 @@ internal static class SensorSessionSummaryTests
         // land in that directory.
         assert(
             StartupContext.DataDirectoryName == (BuildInfo.PublicBeta ? "Recorder-Beta" : (BuildInfo.IntegrationTest ? "Recorder-Integration-Test1" : (BuildInfo.OwnerProducerSha256 == null ? "Recorder-ExplicitStart-Test1" : "Recorder-OwnerEvidence-Test" + BuildInfo.OwnerEvidenceRevision)))
-            && Path.GetFileName(StartupContext.Resolve([]).DataRoot)
-                == StartupContext.DataDirectoryName,
+            // Known folders come from shell32, so the data root is resolved only on Windows.
+            && (!OperatingSystem.IsWindows() || Path.GetFileName(StartupContext.Resolve([]).DataRoot)
+                == StartupContext.DataDirectoryName),
             "explicit_start_test1_data_root_is_separate_from_alpha10_test1_and_test2");
         if (BuildInfo.PublicBeta)
             assert(
@@ -261,7 +262,7 @@ internal static class SensorSessionSummaryTests
             "summary_cpu_thermal_uses_aggregate_not_package_union_or_placeholder_regardless_of_order");
         assert(
             JsonSerializer.SerializeToElement(packageOnly.Report, RecorderJson.Options)
-                .GetProperty("interpretation").GetString()!.Contains("Intel: any-core")
+                .GetProperty("rule").GetString()!.Contains("Intel: any-core")
             && packageOnly.Text.Contains("not a union"),
             "summary_thermal_selection_is_explicit_in_saved_report_and_text");
         // An "ok" row without a finite value counts as missing and is reported as failed. The

@@ -147,16 +147,20 @@ public sealed class SessionWriter : IAsyncDisposable
         // session.json is the final durable commit record; never publish it before diagnostics.
         WriteJsonAtomic(Path.Combine(WorkingDirectory,"session.json"),Manifest);
     }
-    public async Task<string> ExportAsync(string desktopPath)
+    public Task<string> ExportAsync(string desktopPath)=>ExportAsync(WorkingDirectory,Manifest,desktopPath);
+    /// <summary>
+    /// Static so that crash recovery exports a recording left behind by an earlier process.
+    /// </summary>
+    internal static async Task<string> ExportAsync(string workingDirectory,SessionManifest manifest,string desktopPath)
     {
         Directory.CreateDirectory(desktopPath);
-        var name=$"GarnoRel_{Manifest.StartedUtc:yyyy-MM-dd_HH-mm-ss}_{Manifest.SessionId:N}.zip";
+        var name=$"GarnoRel_{manifest.StartedUtc:yyyy-MM-dd_HH-mm-ss}_{manifest.SessionId:N}.zip";
         var destination=Path.Combine(desktopPath,name);
         var destinationPending=Path.Combine(desktopPath,".GarnoRel-"+Guid.NewGuid().ToString("N")+".partial");
-        var pending=Path.Combine(WorkingDirectory,"export.tmp");
+        var pending=Path.Combine(workingDirectory,"export.tmp");
         // The zip is disposed inside the file's block so its central directory is written before
         // the file closes.
-        await Task.Run(()=>{using(var file=new FileStream(pending,FileMode.Create,FileAccess.Write,FileShare.None)){using var zip=new ZipArchive(file,ZipArchiveMode.Create);foreach(var entry in new[]{"session.json","system.json","sensors.csv","frames.csv","diagnostics.json","events.csv"})zip.CreateEntryFromFile(Path.Combine(WorkingDirectory,entry),entry,CompressionLevel.Fastest);}});
+        await Task.Run(()=>{using(var file=new FileStream(pending,FileMode.Create,FileAccess.Write,FileShare.None)){using var zip=new ZipArchive(file,ZipArchiveMode.Create);foreach(var entry in new[]{"session.json","system.json","sensors.csv","frames.csv","diagnostics.json","events.csv"})zip.CreateEntryFromFile(Path.Combine(workingDirectory,entry),entry,CompressionLevel.Fastest);}});
         try
         {
             // Staging under a temporary name keeps a partly copied zip from ever appearing under
@@ -170,7 +174,7 @@ public sealed class SessionWriter : IAsyncDisposable
         catch{if(File.Exists(destinationPending))File.Delete(destinationPending);throw;}
         File.Delete(pending);
         // exported.json is written only after the zip sits under its final name.
-        WriteJsonAtomic(Path.Combine(WorkingDirectory,"exported.json"),new{destination,timestamp=DateTimeOffset.UtcNow});
+        WriteJsonAtomic(Path.Combine(workingDirectory,"exported.json"),new{destination,timestamp=DateTimeOffset.UtcNow});
         return destination;
     }
     public static void WriteJsonAtomic(string path,object value)

@@ -81,7 +81,7 @@ internal static class SingleClickTransferTests
                     Content=JsonContent.Create(new
                     {
                         service=WrongService?"other":"garnorel-recorder-intake-lab",
-                        testerAccountRequired=false
+                        live_site=false
                     })
                 };
             Uploads++;
@@ -96,10 +96,10 @@ internal static class SingleClickTransferTests
             {
                 Content=JsonContent.Create(new
                 {
-                    deliveryId=Id,
-                    reportCode="SFPS-"+Guid.Parse(Id).ToString("N")[..12].ToUpperInvariant(),
-                    report="/recorder-lab/results/"+Id+"/",
-                    saved=PartialReceipt?new[]{"compatibility"}:new[]{"gameplay","compatibility"}
+                    id=Id,
+                    reference="MELNERIX-"+Guid.Parse(Id).ToString("N")[..12].ToUpperInvariant(),
+                    report_path="/recorder-lab/results/"+Id+"/",
+                    kinds=PartialReceipt?new[]{"compatibility"}:new[]{"gameplay","compatibility"}
                 })
             };
         }
