@@ -61,7 +61,7 @@ internal static class DurableDeliveryTests
             if (req.RequestUri.AbsolutePath == "/recorder-beta/health/")
             {
                 Health++;
-                return Json(new { schema = "garnorel-recorder-beta", ready = true });
+                return Json(new { service = "garnorel-recorder-beta", live_site = true });
             }
             if (req.Method == HttpMethod.Post)
             {
@@ -92,10 +92,10 @@ internal static class DurableDeliveryTests
                 {
                     id,
                     reference = Ref,
-                    resultsUrl = "/recorder-beta/results/" + id + "/",
-                    reportUrl = "/recorder-beta/v1/deliveries/" + id + "/report/",
-                    expiresAt = Expires,
-                    accepted = (WrongReceipt ? new[] { "compatibility" }
+                    report_path = "/recorder-beta/results/" + id + "/",
+                    status_path = "/recorder-beta/v1/deliveries/" + id + "/report/",
+                    expires_at = Expires,
+                    kinds = (WrongReceipt ? new[] { "compatibility" }
                         : ["gameplay", "compatibility"])
                 }, HttpStatusCode.Created);
             }
@@ -118,23 +118,23 @@ internal static class DurableDeliveryTests
             };
             object? report = State == "ready" ? new
             {
-                label = "A late frame", game = "Synthetic", map = "Example", fps = 60.5,
-                frameCount = 7440, lowFps = 52,
-                nextSteps = new[] { "Repeat the scene" },
-                comparability = new[] { "Same camera" },
+                title = "A late frame", detail = "Synthetic", game = "Synthetic", map = "Example", fps = 60.5,
+                frame_count = 7440, lowFps = 52,
+                actions = new[] { "Repeat the scene" },
+                action_evidence = new[] { "Same camera" },
                 timing = new[] { new { label = "Median", ms = 8.0 } },
                 sections = new[]
                 {
                     new { title = "Coverage", lines = new[] { "Synthetic evidence" } }
                 },
-                evidenceTruncated = true
+                evidence_truncated = true
             } : null;
             var status = Json(new
             {
                 schema = WrongSchema ? "other" : "garnorel.recorder.report.v1",
                 id = BadIdentity ? Guid.NewGuid().ToString("D") : Id,
                 reference = Ref, state = State,
-                expiresAt = Expires, analysisAvailable = true, report
+                expires_at = Expires, team_review = true, report
             });
             // The 20 seconds is checked as RetryAfter on the pending status.
             status.Headers.RetryAfter = new RetryConditionHeaderValue(
