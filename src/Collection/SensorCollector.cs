@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Intrinsics.X86;
 using System.Security.Cryptography;
 using System.Text;
+using GarnoRel.Recorder.Collection.Native;
 using GarnoRel.Recorder.Core;
 using LibreHardwareMonitor.Hardware;
 using LibreHardwareMonitor.Hardware.Gpu;
@@ -166,11 +167,11 @@ internal sealed class SensorCollector : IDisposable
 
     private static IReadOnlyList<SensorReading> Memory()
     {
-        var status = new MemoryStatus { Length = (uint)Marshal.SizeOf<MemoryStatus>() };
-        if (!GlobalMemoryStatusEx(ref status)) throw new Win32Exception(Marshal.GetLastWin32Error());
+        var status = new MachineScanner.MemoryStatus { Length = (uint)Marshal.SizeOf<MachineScanner.MemoryStatus>() };
+        if (!MachineScanner.GlobalMemoryStatusEx(ref status)) throw new Win32Exception(Marshal.GetLastWin32Error());
         long now = Stopwatch.GetTimestamp();
         return [new SensorReading(now, "memory/0/data/physical_used", "memory/0", "Physical memory used", "data", "GiB", (status.TotalPhys - status.AvailPhys) / 1073741824.0, "ok", MemorySource),
-            new SensorReading(now, "memory/0/load/physical_load", "memory/0", "Physical memory load", "load", "%", status.Load, "ok", MemorySource)];
+            new SensorReading(now, "memory/0/load/physical_load", "memory/0", "Physical memory load", "load", "%", status.MemoryLoad, "ok", MemorySource)];
     }
 
     private string Reason(SensorReading reading)
@@ -230,13 +231,6 @@ internal sealed class SensorCollector : IDisposable
         Span<int> vendor = [ebx, edx, ecx];
         return Encoding.ASCII.GetString(MemoryMarshal.AsBytes(vendor));
     }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MemoryStatus { internal uint Length, Load; internal ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual; }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
 
     public void Dispose()
     {

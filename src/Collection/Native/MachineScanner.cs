@@ -107,13 +107,13 @@ internal static class MachineScanner
     }
 
     [DllImport("kernel32.dll")] private static extern bool GetPhysicallyInstalledSystemMemory(out ulong totalMemoryInKilobytes);
-    [DllImport("kernel32.dll")] private static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
+    [DllImport("kernel32.dll", SetLastError = true)] internal static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
     [DllImport("user32.dll")] private static extern int GetDisplayConfigBufferSizes(uint flags, out uint pathCount, out uint modeCount);
     [DllImport("user32.dll")] private static extern int QueryDisplayConfig(uint flags, ref uint pathCount, [Out] PathInfo[] paths, ref uint modeCount, [Out] ModeInfo[] modes, nint topology);
     [DllImport("user32.dll")] private static extern int DisplayConfigGetDeviceInfo(ref TargetName request);
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct MemoryStatus { public uint Length, MemoryLoad; public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual; }
+    internal struct MemoryStatus { public uint Length, MemoryLoad; public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual; }
 
     /// <summary>DISPLAYCONFIG_PATH_INFO, 72 bytes: source info, target info, flags.</summary>
     [StructLayout(LayoutKind.Sequential)]
