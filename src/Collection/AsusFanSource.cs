@@ -31,9 +31,14 @@ internal sealed class AsusFanSource : IDisposable
             foreach (ManagementObject board in boards.Get())
                 using (board) { manufacturer = board["Manufacturer"]?.ToString()?.Trim() ?? ""; model = board["Product"]?.ToString()?.Trim() ?? ""; }
         if (!SupportsBoard(manufacturer, model)) return;
-        using (var devices = new ManagementObjectSearcher(@"root\WMI", "SELECT * FROM AsusAtkWmi_WMNB"))
+        // Without the ATK driver WMI has no such class (or namespace) at all, which is no device.
+        try
+        {
+            using var devices = new ManagementObjectSearcher(@"root\WMI", "SELECT * FROM AsusAtkWmi_WMNB");
             foreach (ManagementObject device in devices.Get())
                 if (_device is null) _device = device; else device.Dispose();
+        }
+        catch (ManagementException ex) when (ex.ErrorCode is ManagementStatus.InvalidClass or ManagementStatus.InvalidNamespace) { }
         (Status, Reason) = _device is null
             ? ("driver_missing", "The ASUS ATK WMI interface is absent on this G634JZR.")
             : ("ok", "ASUS DSTS fan speeds on the tested G634JZR; a stopped fan reads zero.");

@@ -69,23 +69,32 @@ internal sealed class OwnerEvidencePipe : IDisposable
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
         // A helper that never connects or never says hello must not hold up preparation.
         deadline.CancelAfter(TimeSpan.FromSeconds(10));
-        await _server.WaitForConnectionAsync(deadline.Token);
-        // The kernel names the connected process; knowing the pipe name is not enough.
-        if (!GetNamedPipeClientProcessId(_server.SafePipeHandle, out var peer) || peer != (uint)helper.Id)
-            throw new InvalidDataException("The owner pipe peer is not the bound helper.");
-        var image = helper.MainModule?.FileName;
-        if (image is null || !Path.GetFullPath(image).Equals(_imagePath, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException("The owner pipe peer runs another image.");
-        string digest;
-        using (var file = File.OpenRead(image))
-            digest = Convert.ToHexString(await SHA256.HashDataAsync(file, deadline.Token)).ToLowerInvariant();
-        if (!digest.Equals(_imageSha256, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException("The owner pipe peer image failed integrity verification.");
-        using (var hello = Parse(await ReadFrameAsync(_server, deadline.Token)))
-            Checked(() => Bound(hello.RootElement, "hello"));
-        VerifiedImageSha256 = digest;
-        await Send("arm", deadline.Token);
-        _authenticated = true;
+        try
+        {
+            await _server.WaitForConnectionAsync(deadline.Token);
+            // The kernel names the connected process; knowing the pipe name is not enough.
+            if (!GetNamedPipeClientProcessId(_server.SafePipeHandle, out var peer) || peer != (uint)helper.Id)
+                throw new InvalidDataException("The owner pipe peer is not the bound helper.");
+            var image = helper.MainModule?.FileName;
+            if (image is null || !Path.GetFullPath(image).Equals(_imagePath, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("The owner pipe peer runs another image.");
+            string digest;
+            using (var file = File.OpenRead(image))
+                digest = Convert.ToHexString(await SHA256.HashDataAsync(file, deadline.Token)).ToLowerInvariant();
+            if (!digest.Equals(_imageSha256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("The owner pipe peer image failed integrity verification.");
+            using (var hello = Parse(await ReadFrameAsync(_server, deadline.Token)))
+                Checked(() => Bound(hello.RootElement, "hello"));
+            VerifiedImageSha256 = digest;
+            await Send("arm", deadline.Token);
+            _authenticated = true;
+        }
+        // Only the deadline ran out: the helper never completed the handshake, which is a failure,
+        // not a cancellation by the player.
+        catch (OperationCanceledException) when (!token.IsCancellationRequested)
+        {
+            throw new TimeoutException("The capture helper did not complete the owner pipe handshake within 10 seconds.");
+        }
     }
 
     internal async Task AnnounceWindowAsync(long start, long plannedEnd, long frequency, CancellationToken token = default)

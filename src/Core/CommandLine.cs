@@ -136,7 +136,7 @@ public static class CommandLine
             await controller.InitializeAsync();
             var repeatEvidence = await window.VerifyRecordAgainSmokeAsync(root);
             SessionWriter.WriteJsonAtomic(Path.Combine(root, "repeat-recording.json"), repeatEvidence);
-            var durationEvidence = await window.VerifyDurationSmokeAsync();
+            var durationEvidence = await window.VerifyDurationSmokeAsync(root);
             SessionWriter.WriteJsonAtomic(Path.Combine(root, "duration-selection.json"), durationEvidence);
             var compatibilityEvidence = await window.VerifyCompatibilitySmokeAsync(root);
             SessionWriter.WriteJsonAtomic(Path.Combine(root, "compatibility-ui.json"), compatibilityEvidence);

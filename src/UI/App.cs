@@ -23,7 +23,7 @@ internal sealed class App : Application
         var controller = _controller = new RecorderController(startup.DesktopPath, startup.DataRoot);
         controller.SetDurationMinutes(startup.DurationMinutes);
         var window = new MainWindow(controller);
-        _tray = new TrayHost(() => { window.Show(); window.Activate(); }, () => _ = controller.StopAndSaveAsync(), () => _ = ExitAsync());
+        _tray = new TrayHost(() => { if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal; window.Show(); window.Activate(); }, () => _ = controller.StopAndSaveAsync(), () => _ = ExitAsync());
         // Changed is raised from session threads; the tray icon belongs to this thread.
         controller.Changed += () => Dispatcher.InvokeAsync(() =>
         {

@@ -86,20 +86,23 @@ internal sealed partial class MainWindow
             window._games.SelectedItem = SmokeGame;
             bool first = await Press(window._record);
             await window._controller.StopAndSaveAsync();
+            // The fixture's session leaves the window waiting, so the player cancels to see Record Again.
+            window._controller.CancelWaiting();
+            await window.Settle();
             // The game restarts before Record Again and must be found again by its path.
             var restarted = running[0] = SmokeGame with { Pid = 4545, StartedUtc = SmokeGame.StartedUtc.AddMinutes(1) };
-            await ((Func<Task>)window._again.Tag)();
+            bool again = await Press(window._again);
             await window.Settle();
             bool kept = Equals(window._games.SelectedItem, restarted) && window._message.Text.Contains("Ready for another recording of " + SmokeGame.Name, StringComparison.Ordinal);
             bool second = await Press(window._record);
             await window._controller.StopAndSaveAsync();
             bool same = armed.Select(a => a.Target).SequenceEqual(new[] { SmokeGame, restarted });
-            return new { ok = waitsForChoice && first && kept && second && same, mode = "synthetic_record_again_ui", waitsForChoice, keptSameGame = kept,
+            return new { ok = waitsForChoice && first && again && kept && second && same, mode = "synthetic_record_again_ui", waitsForChoice, recordAgainShown = again, keptSameGame = kept,
                 armed = armed.Select(a => new { target = a.Target.Name, pid = a.Target.Pid, seconds = a.Seconds }), message = window._message.Text };
         });
     }
 
-    internal async Task<object> VerifyDurationSmokeAsync()
+    internal async Task<object> VerifyDurationSmokeAsync(string root)
     {
         int original = _controller.DurationMinutes;
         var choices = new List<object>();
@@ -112,7 +115,7 @@ internal sealed partial class MainWindow
             choices.Add(new { minutes, controllerMinutes = _controller.DurationMinutes, advice = _advice.Text });
         }
         // A busy window shows the choice disabled, and a change that still arrives is put back.
-        var busy = new MainWindow(SmokeController("unused-ui-smoke", [SmokeGame], (_, _, _) => Task.CompletedTask));
+        var busy = new MainWindow(SmokeController(Path.Combine(root, "duration-busy"), [SmokeGame], (_, _, _) => Task.CompletedTask));
         busy.Show();
         bool refused;
         try
@@ -162,7 +165,7 @@ internal sealed partial class MainWindow
         window.ShowReport(receipt, new("ready", TimeSpan.Zero, receipt.ExpiresAt, report));
         await window.Settle();
         var shown = Texts(window._reportSection).ToList();
-        bool complete = new[] { report.Title, report.Detail, report.Game, "• Synthetic action", "Synthetic frame time: 12 ms", "Synthetic section", "Synthetic line" }.All(shown.Contains)
+        bool complete = new[] { report.Title, report.Detail, report.Game, "• Synthetic action", "Synthetic evidence", "Synthetic frame time: 12 ms", "Synthetic section", "Synthetic line" }.All(shown.Contains)
             && shown.Any(t => t.StartsWith("600 s recorded", StringComparison.Ordinal));
         bool feedback = window._feedback.IsVisible && Equals(window._answer.SelectedItem, "partly") && window._comment.Text == "Synthetic comment" && window._saveFeedback.IsEnabled;
         string png = Path.Combine(root, "native-report-ui.png");
@@ -180,8 +183,9 @@ internal sealed partial class MainWindow
             state = view.State, readinessRows = _readiness.Children.Count, dashboardShown = _dashboard.Children.Count > 0, recordShown = _record.IsVisible };
     }
 
-    // Changed refreshes are queued at normal priority, so this one runs after them.
-    private Task Settle() => Dispatcher.InvokeAsync(Refresh, DispatcherPriority.Background).Task;
+    // Changed refreshes are queued at normal priority, so this empty action at background priority
+    // runs only after them; the checks then see what the window itself showed.
+    private Task Settle() => Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background).Task;
 
     // Runs what a click runs, but only where the player could click.
     private static async Task<bool> Press(Button button)

@@ -56,7 +56,8 @@ internal sealed partial class MainWindow : Window
         };
         _answer.ItemsSource = new[] { "yes", "partly", "no" };
         _answer.SelectionChanged += (_, _) => _saveFeedback.IsEnabled = _answer.SelectedItem != null;
-        _consent.Click += (_, _) => Refresh();
+        _consent.Checked += (_, _) => Refresh();
+        _consent.Unchecked += (_, _) => Refresh();
         _transfer = Stack(Heading("Send to GarnoRel"), _consent, Row(_send, _cancelSend, _resume), _transferText);
         _feedback = Stack(Text("Did this report match what you saw?"), Row(_answer, _saveFeedback), _comment, _feedbackNote);
         _reportSection = Stack(Heading("Your GarnoRel report"), _receiptText, Row(_openReport), _report, _feedback);
@@ -280,6 +281,8 @@ internal sealed partial class MainWindow : Window
             report.SensorSampleCount is { } samples ? $"{samples:N0} sensor samples" : null
         }.OfType<string>())));
         foreach (var action in report.Actions) _report.Children.Add(Text("• " + action));
+        foreach (var evidence in report.ActionEvidence) _report.Children.Add(Text(evidence, 12));
+        if (report.EvidenceTruncated) _report.Children.Add(Text("The evidence was cut short; the report shows only part of it.", 12));
         foreach (var timing in report.Timing) _report.Children.Add(Text($"{timing.Label}: {timing.Ms:0.##} ms"));
         foreach (var section in report.Sections)
         {
