@@ -103,10 +103,10 @@ internal sealed class NvidiaLimitSource : IDisposable
         LastQueries = queries.ToArray(); return result;
     }
     /// <summary>
-    /// Shutdown exceptions are swallowed so the library is still freed. Zeroing the handle stops a
-    /// second Dispose from freeing it again.
+    /// Shutdown exceptions are swallowed so the library is still freed. Clearing the shutdown
+    /// delegate and zeroing the handle stop a second Dispose from calling into or freeing it again.
     /// </summary>
-    public void Dispose() { try { _shutdown?.Invoke(); } catch { } if (_library != 0) { NativeLibrary.Free(_library); _library = 0; } }
+    public void Dispose() { try { _shutdown?.Invoke(); } catch { } _shutdown = null; if (_library != 0) { NativeLibrary.Free(_library); _library = 0; } }
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NoArgs();
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int Bits(nint h,out ulong b);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int UIntQuery(nint h,out uint v);

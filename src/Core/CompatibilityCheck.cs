@@ -80,7 +80,7 @@ static class CompatibilityCheck {
     /// Registry values are capped at 256 characters. Any failure returns unknown values instead of
     /// throwing.
     /// </summary>
-    internal static PlatformFacts Platform(){try{using var bios=Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");string Read(string key){var text=bios?.GetValue(key) as string??"unknown";return text.Length>256?text[..256]:text;}return new(Read("SystemManufacturer"),Read("SystemProductName"),Read("BaseBoardProduct"),Environment.OSVersion.VersionString,Environment.Is64BitProcess?"x64":"other",bios is null?"unavailable":"ok");}catch{return new("unknown","unknown","unknown",Environment.OSVersion.VersionString,"x64","unavailable");}}
+    internal static PlatformFacts Platform(){try{using var bios=Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");string Read(string key){var text=bios?.GetValue(key) as string??"unknown";return text.Length>256?text[..256]:text;}return new(Read("SystemManufacturer"),Read("SystemProductName"),Read("BaseBoardProduct"),Environment.OSVersion.VersionString,Environment.Is64BitProcess?"x64":"other",bios is null?"unavailable":"ok");}catch{return new("unknown","unknown","unknown",Environment.OSVersion.VersionString,Environment.Is64BitProcess?"x64":"other","unavailable");}}
     /// <summary>
     /// A failed system read is recorded and replaced with placeholders, so the sensor part still
     /// runs.

@@ -86,7 +86,7 @@ internal sealed class DeliveryStore
         catch (AbandonedMutexException) { }
         try { return work(); } finally { mutex.ReleaseMutex(); }
     }
-    internal (DeliveryEntry Job, bool Created) GetOrCreate(string? recording, string compatibility, string gameHash, string checkHash)
+    internal (DeliveryEntry Job, bool Existing) GetOrCreate(string? recording, string compatibility, string gameHash, string checkHash)
     {
         var key = Identity(gameHash, checkHash);
         return AsOwner(() => Locked(key, () => {
@@ -121,7 +121,7 @@ internal sealed class DeliveryStore
                 var e = ReadFile(Path.GetFileNameWithoutExtension(f.Name));
                 // The first unexpired entry wins. Otherwise the newest expired one is returned
                 // with its secret and paths blanked.
-                if (e is { } && e.ExpiresAt > DateTimeOffset.UtcNow) return new DeliveryRecovery(e);
+                if (e is { } && e.ExpiresAt > Now) return new DeliveryRecovery(e);
                 if (e is { } && fallback is null) fallback = new DeliveryRecovery(e with { Secret = "", RecordingPath = null, CompatibilityPath = "", Confirmed = false });
             } catch (Exception ex) when (ex is IOException or InvalidDataException or CryptographicException or JsonException or UnauthorizedAccessException or ArgumentException) { }
         return fallback;

@@ -29,19 +29,19 @@ public sealed class SessionWriter : IAsyncDisposable
     public Exception? Failure=>_failure;
 
     /// <summary>
-    /// CreateNew on the CSVs makes a second writer for the same SessionId throw instead of
-    /// appending to an existing recording.
+    /// CreateNew on the CSVs makes a second writer for the same SessionId throw, before any JSON is
+    /// written, instead of appending to or replacing an existing recording.
     /// </summary>
     public SessionWriter(string dataRoot,SessionManifest manifest,DeviceSnapshot device,string frameHeader)
     {
         RecordingDuration.ValidateSeconds(manifest.RequestedDurationSeconds);
         Manifest=manifest;WorkingDirectory=Path.Combine(dataRoot,"sessions",manifest.SessionId.ToString("D"));
         Directory.CreateDirectory(WorkingDirectory);
+        _frames=Open("frames.csv");_sensors=Open("sensors.csv");_events=Open("events.csv");
         // The device and empty diagnostics are durable before collection begins.
         WriteJsonAtomic(Path.Combine(WorkingDirectory,"session.json"),manifest);
         WriteJsonAtomic(Path.Combine(WorkingDirectory,"system.json"),device);
         WriteJsonAtomic(Path.Combine(WorkingDirectory,"diagnostics.json"),new{errors=Array.Empty<CollectionError>(),sensors=Array.Empty<SensorCapability>(),availability=new{},resolution=new{source="unknown",value=(int?)null}});
-        _frames=Open("frames.csv");_sensors=Open("sensors.csv");_events=Open("events.csv");
         _frames.WriteLine(frameHeader);_sensors.WriteLine(SensorHeader);_events.WriteLine(EventHeader);
         _frames.Flush();_sensors.Flush();_events.Flush();
         _pump=Task.Run(PumpAsync);

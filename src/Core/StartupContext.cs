@@ -207,15 +207,20 @@ public sealed record StartupContext(
             using var child = Process.Start(info);
             if (child is null) return false;
             // The parent polls every 100 ms for up to 20 seconds. It succeeds only when the marker
-            // appears, and deletes it then. If the child exits first or time runs out, the result
-            // is false.
+            // appears and it can delete it; while the child still holds the marker open, the
+            // delete is tried again at the next poll. If the child exits first or time runs out,
+            // the result is false.
             long began = Stopwatch.GetTimestamp();
             while (Stopwatch.GetElapsedTime(began).TotalSeconds < 20)
             {
                 if (File.Exists(marker))
                 {
-                    File.Delete(marker);
-                    return true;
+                    try
+                    {
+                        File.Delete(marker);
+                        return true;
+                    }
+                    catch (IOException) { }
                 }
                 if (child.HasExited) return false;
                 await Task.Delay(100);

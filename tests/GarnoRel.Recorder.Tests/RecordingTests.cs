@@ -43,6 +43,9 @@ public sealed class RecordingTests
         Assert.True(File.Exists(await writer.ExportAsync(packages)));
         await Assert.ThrowsAnyAsync<IOException>(() => writer.ExportAsync(packages));
         Assert.Single(Directory.GetFiles(packages));
+        // A second writer for the same session fails without replacing the saved recording's files.
+        Assert.ThrowsAny<IOException>(() => new SessionWriter(root, manifest, device with { Cpu = "Other CPU" }, "Application,CPUStartQPC"));
+        Assert.Contains("Synthetic CPU", File.ReadAllText(Path.Combine(writer.WorkingDirectory, "system.json")));
         Directory.Delete(root, true);
     }
 }
