@@ -227,7 +227,7 @@ public static class CommandLine
         // The first failed check throws and ends the whole self-test, so assertions only ever
         // lists checks that passed, and result.json records that exception with ok = false.
         void Assert(bool value, string message) { if (!value) throw new InvalidOperationException(message); assertions.Add(message); }
-        await Alpha2Tests.RunAsync(Assert);
+        await RecordingSetupTests.RunAsync(Assert);
         await CaptureEvidenceTests.RunAsync(Assert);
         await ProducerAdapterTests.RunAsync(Assert, root);
         SessionWriter.WriteJsonAtomic(Path.Combine(root, "owner-final-stop.synthetic.json"), OwnerFinalStopTests.RoundtripFixture());

@@ -11,7 +11,7 @@ public sealed class SelfTestSuites : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    [Fact] public Task Alpha2() => Alpha2Tests.RunAsync(Check);
+    [Fact] public Task RecordingSetup() => RecordingSetupTests.RunAsync(Check);
     [Fact] public Task CaptureEvidence() => CaptureEvidenceTests.RunAsync(Check);
     [Fact] public void GpuRetention() => GpuRetentionTests.Run(Check);
     [Fact] public void SensorSessionSummary() => SensorSessionSummaryTests.Run(Check);

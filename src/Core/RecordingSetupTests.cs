@@ -2,7 +2,7 @@ using System.Text.Json;
 using GarnoRel.Recorder.Collection;
 namespace GarnoRel.Recorder.Core;
 
-static class Alpha2Tests
+static class RecordingSetupTests
 {
     internal static async Task RunAsync(Action<bool, string> assert)
     {
