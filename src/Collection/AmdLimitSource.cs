@@ -20,7 +20,7 @@ internal interface IAmdMetrics : IDisposable
 internal sealed class AmdLimitSource : IDisposable
 {
     internal const string Source = "AMD ADL/PMLog-last-period/experimental";
-    private const int GpuSensor = 35, CpuSensor = 45;
+    internal const int GpuSensor = 35, CpuSensor = 45;
     private const uint PowerBit = 1, ThermalBit = 2, CurrentBit = 4, KnownBits = PowerBit | ThermalBit | CurrentBit;
     /// <summary>
     /// The driver is asked for 1000 ms periods. A longer period than two of those would describe
@@ -53,7 +53,7 @@ internal sealed class AmdLimitSource : IDisposable
             // Two adapters with one identity, or two library devices on one adapter, cannot be told
             // apart, so neither is queried.
             bool unique = adapters.Length == 1 && gpus.Count(g => Matches(g, adapters[0])) == 1;
-            var (status, values, stamp) = _driver.Status != "ok" ? (_driver.Status, NoValues, null) : unique ? Poll(adapters[0].Index, nowQpc) : ("unsupported", NoValues, (ulong?)null);
+            var (status, values, stamp) = _driver.Status != "ok" ? (_driver.Status, NoValues, null) : unique ? Poll(adapters[0].Index, nowQpc) : ("unsupported", NoValues, null);
             if (unique && _driver.Status == "ok") polled.Add((status, values));
             Add(result, gpu.Hardware, "GPU", status, values, GpuSensor, nowQpc);
             queries.Add(new { gpu.Hardware, gpu.AdapterIndex, Matched = unique, Status = status, DriverTimestamp = stamp });

@@ -160,8 +160,8 @@ internal sealed class AmdAdlNative : IAmdMetrics
                 { Sensors = new ushort[MaxSensors], Reserved = new int[16] };
             var rc = _support!(_context, adapter, ref supported);
             if (rc != 0) { session.Status = ResultStatus(rc); return new AmdMetricFrame(session.Status, 0, 0, new Dictionary<int,uint>()); }
-            foreach (var identity in supported.Sensors.TakeWhile(id => id != 0))
-                if (identity is 35 or 45) session.Supported.Add(identity);
+            foreach (var sensorId in supported.Sensors.TakeWhile(id => id != 0))
+                if (sensorId is AmdLimitSource.GpuSensor or AmdLimitSource.CpuSensor) session.Supported.Add(sensorId);
             // Status keeps its default "unsupported" here, so this session is retried after
             // RetryAfter.
             if (session.Supported.Count == 0)
@@ -173,7 +173,7 @@ internal sealed class AmdAdlNative : IAmdMetrics
             var count = 0;
             // Sensor ids are written in ascending order. The unused tail stays zero and ends the
             // list.
-            foreach (var identity in session.Supported.Order()) input.Sensors[count++] = (ushort)identity;
+            foreach (var sensorId in session.Supported.Order()) input.Sensors[count++] = (ushort)sensorId;
             StartOutput output = new() { Reserved = new int[14] };
             rc = _start!(_context, adapter, ref input, ref output, session.Device);
             session.Started = rc == 0;
@@ -197,10 +197,10 @@ internal sealed class AmdAdlNative : IAmdMetrics
         // slots bounds the scan when no zero appears.
         for (var pair = 0; pair < MaxSensors * 2 && data.Values[pair] != 0; pair += 2)
         {
-            var identity = checked((int)data.Values[pair]);
+            var sensorId = checked((int)data.Values[pair]);
             // Ids the session did not request are skipped. A requested id that appears twice makes
             // the whole sample "failed" instead of picking one of its values.
-            if (session.Supported.Contains(identity) && !values.TryAdd(identity, data.Values[pair + 1]))
+            if (session.Supported.Contains(sensorId) && !values.TryAdd(sensorId, data.Values[pair + 1]))
                 return new AmdMetricFrame("failed", data.LastUpdated, data.SampleRate,
                     new Dictionary<int, uint>());
         }

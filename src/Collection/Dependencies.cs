@@ -36,7 +36,7 @@ internal sealed class OwnerFinalStop {
             // A zero status that fails the other checks is reported as null (unknown), not
             // success; nonzero codes pass through.
             uint? status=explicitOk?0u:result.Status is 0u?null:result.Status;
-            _receipt=new("garnorel.recorder.owner-final-stop.v1",_name,_owner,_nonce,_created,"STOP","created_handle",status,timing?result.Before:before,timing?result.After:before,explicitOk?(long?)result.EventsLost!.Value:null,explicitOk?(long?)result.LogBuffersLost!.Value:null,explicitOk?(long?)result.RealtimeBuffersLost!.Value:null,explicitOk&&result.ConsumerDrained,explicitOk&&result.OutputClosed,_source);
+            _receipt=new("garnorel.recorder.owner-final-stop.v1",_name,_owner,_nonce,_created,"STOP","created_handle",status,timing?result.Before:before,timing?result.After:before,explicitOk?result.EventsLost!.Value:null,explicitOk?result.LogBuffersLost!.Value:null,explicitOk?result.RealtimeBuffersLost!.Value:null,explicitOk&&result.ConsumerDrained,explicitOk&&result.OutputClosed,_source);
             return _receipt;
         }
     }

@@ -77,7 +77,7 @@ internal static class DxgiInventoryProducer
         /// </summary>
         private static T Slot<T>(IntPtr instance, int index) where T : Delegate =>
             Marshal.GetDelegateForFunctionPointer<T>(Marshal.ReadIntPtr(Marshal.ReadIntPtr(instance), index * IntPtr.Size));
-        public int Create(out IntPtr factory) { var id = new Guid("770aae78-f26f-4dba-a829-253c83d1b387"); return CreateDXGIFactory1(id, out factory); }
+        public int Create(out IntPtr factory) => CreateDXGIFactory1(new Guid("770aae78-f26f-4dba-a829-253c83d1b387"), out factory);
         public int Enumerate(IntPtr factory, uint index, out IntPtr adapter) => Slot<Enum>(factory, 12)(factory, index, out adapter);
         public int Describe(IntPtr adapter, out Description description) => Slot<Desc>(adapter, 10)(adapter, out description);
         /// <summary>

@@ -52,20 +52,16 @@ internal static class GpuRetentionEvidence
             Require(start >= created && end > start && frequency is > 0 and <= 1_000_000_000 &&
                 end - start <= frequency * 3600 && announced >= start && announced <= end && announced <= stopped);
         }
-        var overflowJson = r.GetProperty("map_capacity_drops");
         // Map-capacity drops plus every phase's drops must equal the overflow argument.
-        ulong accountedDrops = overflowJson.GetUInt64(); int accountedPoints = 0;
+        ulong accountedDrops = r.GetProperty("map_capacity_drops").GetUInt64(); int accountedPoints = 0;
         var timeline = new Dictionary<long, List<long>>();
         foreach (string phase in new[] { "preannouncement", "before_window", "in_window", "after_window" })
         {
             var p = r.GetProperty(phase);
             Keys(p, "seen retained dropped first_qpc last_qpc");
-            var seenJson = p.GetProperty("seen");
-            ulong seen = seenJson.GetUInt64();
-            var retainedJson = p.GetProperty("retained");
-            ulong retained = retainedJson.GetUInt64();
-            var droppedJson = p.GetProperty("dropped");
-            ulong dropped = droppedJson.GetUInt64();
+            ulong seen = p.GetProperty("seen").GetUInt64();
+            ulong retained = p.GetProperty("retained").GetUInt64();
+            ulong dropped = p.GetProperty("dropped").GetUInt64();
             // Preannouncement keeps min(seen, 128), so seen 300 gives 128 retained and 172
             // dropped. In-window keeps at most 1920, and at least one if any were seen. The other
             // phases keep none.
@@ -81,12 +77,12 @@ internal static class GpuRetentionEvidence
             long first = 0, last = 0;
             if (seen == 0)
             {
-                var firstJson = p.GetProperty("first_qpc"); Require(firstJson.ValueKind is JsonValueKind.Null && p.GetProperty("last_qpc").ValueKind is JsonValueKind.Null);
+                Require(p.GetProperty("first_qpc").ValueKind is JsonValueKind.Null && p.GetProperty("last_qpc").ValueKind is JsonValueKind.Null);
             }
             else
             {
-                var firstJson = p.GetProperty("first_qpc"); first = firstJson.GetInt64();
-                var lastJson = p.GetProperty("last_qpc"); last = lastJson.GetInt64();
+                first = p.GetProperty("first_qpc").GetInt64();
+                last = p.GetProperty("last_qpc").GetInt64();
                 Require(first >= created && last >= first && last <= stopped);
                 // A single sample must have equal first and last timestamps.
                 Require(seen != 1 || first == last);

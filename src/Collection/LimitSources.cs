@@ -205,13 +205,13 @@ internal sealed class IntelLimitSource : IDisposable
         {
             // The value is the maximum of bit 0 across all threads. A single failed read marks the
             // whole reading "failed", and Add then drops the value.
-            bool all=true;double cpu=0;
+            bool all=true;double anyCore=0;
             foreach(var th in _threads)
             {
                 bool ok=ReadOn(0x19c,th,out uint low);
-                all&=ok; if(ok)cpu=Math.Max(cpu,Bit(low,0));
+                all&=ok; if(ok)anyCore=Math.Max(anyCore,Bit(low,0));
             }
-            Add("thermal_current","CPU any-core thermal throttling current",cpu,all?"ok":"failed");
+            Add("thermal_current","CPU any-core thermal throttling current",anyCore,all?"ok":"failed");
         }
         else Add("thermal_current","CPU any-core thermal throttling current",null,"unsupported");
         uint package=0;

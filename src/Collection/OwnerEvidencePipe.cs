@@ -156,7 +156,7 @@ internal sealed class OwnerEvidencePipe : IDisposable
             var receipt = root.GetProperty("receipt");
             Require(receipt.GetProperty("schema").GetString() == "garnorel.recorder.owner-final-stop.v1"
                 && receipt.GetProperty("session_name").GetString() == _session
-                && Is(receipt.GetProperty("owner_instance"), Owner) && Is(receipt.GetProperty("request_nonce"), Nonce)
+                && MatchesGuid(receipt.GetProperty("owner_instance"), Owner) && MatchesGuid(receipt.GetProperty("request_nonce"), Nonce)
                 && receipt.GetProperty("operation").GetString() == "STOP"
                 && receipt.GetProperty("ownership_basis").GetString() == "created_handle"
                 && Regex.IsMatch(receipt.GetProperty("source_id").GetString() ?? "", @"\A[a-zA-Z0-9_.:/-]{1,128}\z", RegexOptions.CultureInvariant),
@@ -258,11 +258,11 @@ internal sealed class OwnerEvidencePipe : IDisposable
 
     private void Bound(JsonElement frame, string command) =>
         Require(frame.GetProperty("schema").GetString() == Schema && frame.GetProperty("command").GetString() == command
-            && Is(frame.GetProperty("nonce"), Nonce) && Is(frame.GetProperty("owner"), Owner)
+            && MatchesGuid(frame.GetProperty("nonce"), Nonce) && MatchesGuid(frame.GetProperty("owner"), Owner)
             && frame.GetProperty("pid").GetInt32() == _helper?.Id && frame.GetProperty("session_id").GetString() == _session,
             "The owner frame is not bound to this capture.");
 
-    private static bool Is(JsonElement value, Guid expected) => Guid.TryParse(value.GetString(), out var parsed) && parsed == expected;
+    private static bool MatchesGuid(JsonElement value, Guid expected) => Guid.TryParse(value.GetString(), out var parsed) && parsed == expected;
 
     private static void Require(bool condition, string reason)
     {

@@ -124,10 +124,10 @@ public sealed partial class PresentMonCapture : IFrameCapture, IAsyncDisposable
         if (!Regex.IsMatch(sessionName, @"\AGarnoRel-[0-9a-fA-F]{32}\z", RegexOptions.CultureInvariant)) throw new ArgumentException("An owned, UUID-named trace session is required.", nameof(sessionName));
         // The helper's hash is checked before launch; the fixed hash applies when no owner
         // producer hash is set.
-        DependencyPaths.Verify(_binary, _ownerProducerSha256 ?? "b2a706bc6ad475749e3b7e3409263aa1e6906d45bdcf993f6dbc0f660188f1af");
+        DependencyPaths.Verify(_binary, _ownerProducerSha256 ?? DependencyPaths.PresentMonSha256);
         // GetProcessById throws if the pid is gone; IsAlive then rejects a pid that now names a
         // different process than the one selected.
-        using (var owner = System.Diagnostics.Process.GetProcessById(target.Pid))
+        using (var process = System.Diagnostics.Process.GetProcessById(target.Pid))
             if (!TargetDiscovery.IsAlive(target)) throw new InvalidOperationException("The selected game process was replaced. Select it again.");
         _sessionName = sessionName;
         var start = HiddenStart(_binary);
@@ -304,8 +304,7 @@ public sealed partial class PresentMonCapture : IFrameCapture, IAsyncDisposable
         // A loss snapshot is only requested while the helper is running, its header arrived and
         // the reader has not failed.
         var lossAvailable = !process.HasExited && Header?.Length > 0 && !_readFailed;
-        var lossProbe = await EtwLossQuery.ObserveAsync(_sessionName ?? "", lossAvailable, null, 500);
-        _lossSnapshot = lossProbe;
+        _lossSnapshot = await EtwLossQuery.ObserveAsync(_sessionName ?? "", lossAvailable, null, 500);
         if (!process.HasExited && _sessionName is not null)
         {
             try

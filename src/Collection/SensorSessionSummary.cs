@@ -17,8 +17,8 @@ internal sealed class SensorSessionSummary
     {
         // Seeds cpu/0 and gpu/0 indicators so they appear as "unavailable (not_observed)" even
         // when no reading ever arrives.
-        foreach (var cpu in new[] { "CPU", "GPU" }) foreach (var kind in new[] { "thermal", "power" })
-        _indicators[cpu.ToLowerInvariant() + "/0 " + kind] = new Indicator { Name = cpu + " " + kind, HardwareId = cpu.ToLowerInvariant() + "/0" };
+        foreach (var part in new[] { "CPU", "GPU" }) foreach (var kind in new[] { "thermal", "power" })
+        _indicators[part.ToLowerInvariant() + "/0 " + kind] = new Indicator { Name = part + " " + kind, HardwareId = part.ToLowerInvariant() + "/0" };
     }
 
     internal void Observe(IReadOnlyList<SensorReading> readings)

@@ -28,7 +28,7 @@ public static class SystemCollector
     internal static DeviceSnapshot Read(MachineScan scan)
     {
         // Takes the first Ok fact with the key; a missing or non-Ok fact gives "Unavailable".
-        string FactValue(string id) => scan.Facts.FirstOrDefault(by => by.Key == id && by.Status == FactStatus.Ok)?.Value ?? "Unavailable";
+        string FactValue(string id) => scan.Facts.FirstOrDefault(fact => fact.Key == id && fact.Status == FactStatus.Ok)?.Value ?? "Unavailable";
         var memory = new List<object>(); var display = new List<object>();
         // A WMI failure is logged by exception type and does not stop the snapshot. Modules read
         // before the failure stay in the list.
