@@ -20,7 +20,7 @@ internal sealed class DeliveryStore
     /// <summary>
     /// Only hash keys become file names, so a key cannot carry path separators.
     /// </summary>
-    private string FileName(string key) => IsSha(key) ? Path.Combine(directory, key + ".sfr") : throw new InvalidDataException("Invalid local delivery reference.");
+    private string EntryPath(string key) => IsSha(key) ? Path.Combine(directory, key + ".sfr") : throw new InvalidDataException("Invalid local delivery reference.");
     /// <summary>
     /// Empty gameHash means a recording-less entry keyed by checkHash, and the "game:"/"check:"
     /// prefixes keep the two kinds from colliding. The output is 64 uppercase hex characters, which
@@ -42,7 +42,7 @@ internal sealed class DeliveryStore
     internal DeliveryEntry? Read(string key) => AsOwner(() => ReadFile(key));
     private DeliveryEntry? ReadFile(string key)
     {
-        string path = FileName(key);
+        string path = EntryPath(key);
         FileStream stream; try { stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete); }
         catch (FileNotFoundException) { return null; } catch (DirectoryNotFoundException) { return null; }
         using (stream)
@@ -64,7 +64,7 @@ internal sealed class DeliveryStore
         Validate(item, item.Key); Directory.CreateDirectory(directory);
         // The entry is written to a uniquely named temp file, then moved over the target, so
         // readers never open a half-written entry.
-        string target = FileName(item.Key), temp = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        string target = EntryPath(item.Key), temp = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
         byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(item);
         try
         {
@@ -146,11 +146,10 @@ internal static class UserProtection
             if (!ok) throw new CryptographicException("Windows could not protect or read this user's private Recorder delivery.");
             try
             {
-                int length = output.Length;
-                if (length is <= 0 or > 65536) throw new InvalidDataException("Invalid protected delivery size.");
+                if (output.Length is <= 0 or > 65536) throw new InvalidDataException("Invalid protected delivery size.");
                 var result = new byte[output.Length]; Marshal.Copy(output.Data, result, 0, result.Length); return result;
             }
-            finally { if (!protect) { int length = output.Length; if (length is > 0 and <= 65536) Marshal.Copy(new byte[output.Length], 0, output.Data, output.Length); } LocalFree(output.Data); }
+            finally { if (!protect) { if (output.Length is > 0 and <= 65536) Marshal.Copy(new byte[output.Length], 0, output.Data, output.Length); } LocalFree(output.Data); }
         }
         finally { pin.Free(); }
     }

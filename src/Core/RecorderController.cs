@@ -23,7 +23,7 @@ public sealed class RecorderController
     private volatile bool _initializing, _stopping, _shuttingDown;
     private string _state = "Preparing", _message = "Checking device and recording requirements…", _savedPath = null!, _coverage = null!;
     private long _startedQpc;
-    private int _selectedDurationSeconds = 600;
+    private int _selectedDurationSeconds = RecordingDuration.DefaultSeconds;
     private TargetProcess? _preferredTarget;
     private volatile bool _uiVisible = true;
     internal IReadOnlyList<RecordingReadiness.Row> Readiness { get; private set; } = Array.Empty<RecordingReadiness.Row>();
@@ -103,8 +103,7 @@ public sealed class RecorderController
             IReadOnlyList<SensorReading> warmup = Array.Empty<SensorReading>();
             if (_testEnvironment is { } testEnvironment)
             {
-                var device = await testEnvironment.Prepare();
-                Device = device; warmup = testEnvironment.StartupReadings ?? Array.Empty<SensorReading>();
+                Device = await testEnvironment.Prepare(); warmup = testEnvironment.StartupReadings ?? Array.Empty<SensorReading>();
             }
             else
             {
@@ -158,9 +157,9 @@ public sealed class RecorderController
     private async Task RunSessionAsync(TargetProcess target, int requestedSeconds, CancellationToken cancellationToken)
     {
         SessionWriter? writer = null;
-        var reason = "capture_failed"; var frameworkQpc = 0L;
+        var reason = "capture_failed"; var endQpc = 0L;
         var summaryAccumulator = new SensorSessionSummary();
-        var foregroundAccounting = new AcquisitionTiming();
+        var acquisitionTiming = new AcquisitionTiming();
         var attempts = 0;
         // Keeps only readings stamped inside the recording window, in QPC ticks. For example, with
         // a 10 MHz counter and 600 seconds, the end is _startedQpc + 6,000,000,000.
@@ -221,7 +220,7 @@ public sealed class RecorderController
                     // The duration check runs before the cancellation check, so a stop that
                     // arrives after the timer ran out is still recorded as duration_elapsed. The
                     // end is pinned to the exact window end rather than to now.
-                    if (manifest.Timing.Elapsed(now) >= requestedSeconds) { frameworkQpc = _startedQpc + Stopwatch.Frequency * requestedSeconds; reason = "duration_elapsed"; break; }
+                    if (manifest.Timing.Elapsed(now) >= requestedSeconds) { endQpc = _startedQpc + Stopwatch.Frequency * requestedSeconds; reason = "duration_elapsed"; break; }
                     if (cancellationToken.IsCancellationRequested) { reason = "user_stop"; break; }
                     if (!TargetDiscovery.IsAlive(target)) { reason = "game_exit"; break; }
                     // The PresentMon error output is stored with the error so it reaches the saved
@@ -229,7 +228,7 @@ public sealed class RecorderController
                     if (_capture.HasExited) { reason = "capture_failed"; _errors.Add(new("presentmon_exited", _capture.StandardError)); break; }
                     // Any overflow at all ends the session, not just a hard write failure.
                     if (writer.Failure != null || writer.OverflowCount > 0) { reason = "write_failed"; break; }
-                    var foreground = foregroundAccounting.ReadForeground(
+                    var foreground = acquisitionTiming.ReadForeground(
                         () => TargetDiscovery.ForegroundPid, Stopwatch.GetTimestamp);
                     var knownNow = foreground.Value == target.Pid;
                     // foregroundWasKnown starts null, so the first pass always logs the foreground
@@ -249,7 +248,7 @@ public sealed class RecorderController
                             // readStarted and the end timestamp bracket the sensor read, and the
                             // pair is recorded in the acquisition accounting.
                             var valid = all.Where(Recording).ToArray();
-                            foregroundAccounting.Batch(readStarted, Stopwatch.GetTimestamp());
+                            acquisitionTiming.Batch(readStarted, Stopwatch.GetTimestamp());
                             writer.Sensors(valid);
                             summaryAccumulator.Observe(valid);
                             DashboardSnapshot = new(true, DateTimeOffset.Now, valid, false);
@@ -268,10 +267,10 @@ public sealed class RecorderController
         {
             // Keeps View busy during stop and save, even after the loop has exited.
             _stopping = true;
-            if (frameworkQpc == 0) frameworkQpc = Stopwatch.GetTimestamp();
+            if (endQpc == 0) endQpc = Stopwatch.GetTimestamp();
             // Clamps the end to the requested window, so a late stop never extends the recording.
             // For example, a 600 s session stopped at 603 s still ends at start + 600 s of ticks.
-            if (writer != null) { frameworkQpc = Math.Min(frameworkQpc, _startedQpc + Stopwatch.Frequency * requestedSeconds); writer.EndWindow(frameworkQpc); writer.Event("recording_end", reason, frameworkQpc); }
+            if (writer != null) { endQpc = Math.Min(endQpc, _startedQpc + Stopwatch.Frequency * requestedSeconds); writer.EndWindow(endQpc); writer.Event("recording_end", reason, endQpc); }
             try { if (_capture != null) await _capture.StopAsync(); }
             catch (Exception ex) { _errors.Add(new("capture_stop_failed", $"{ex.GetType().Name}: {ex.Message}")); reason = "capture_failed"; }
             // The writer is unpublished only after the capture has stopped. From here on, frame
@@ -285,7 +284,7 @@ public sealed class RecorderController
                 {
                     var sensorCapabilities = _sensors?.Capabilities.ToList() ?? new();
                     var capture = _capture;
-                    await writer.FinishAsync(frameworkQpc, reason, new
+                    await writer.FinishAsync(endQpc, reason, new
                     {
                         errors = _errors.ToArray(),
                         capabilities = sensorCapabilities,
@@ -298,7 +297,7 @@ public sealed class RecorderController
                             preparationAttempts = attempts,
                             lossEvidence = capture?.LossEvidence,
                             ownerEvidence = capture?.OwnerEvidence,
-                            acquisition = foregroundAccounting.Report
+                            acquisition = acquisitionTiming.Report
                         },
                         presentMon = new
                         {
@@ -335,8 +334,8 @@ public sealed class RecorderController
                 catch (Exception ex) { State("Failed", $"Could not finish saving: {ex.Message}. Recoverable files remain in {writer.WorkingDirectory}"); }
                 finally
                 {
-                    // Disposing the working session directory must happen after conversion because
-                    // verified JSONL serves as the recovery source after a crash.
+                    // Disposing the writer must happen after conversion because the working session's
+                    // CSV and JSON files serve as the recovery source after a crash.
                     await writer.DisposeAsync();
                 }
             }
@@ -359,7 +358,7 @@ public sealed class RecorderController
         // null SavedBytes blocks it.
         lock (_gate)
             if (_savedPath != null && !_shuttingDown && _writer == null && _capture == null &&
-                (!BuildInfo.PublicBeta || SavedBytes is > 33_554_432L))
+                (!BuildInfo.PublicBeta || SavedBytes is > SingleClickTransfer.BetaGameplayMaxBytes))
                 _reportPreparation.Start(_savedPath);
     }
     internal Task<CompatibilityExport> PreparedReportAsync(CancellationToken token)

@@ -7,7 +7,7 @@ namespace GarnoRel.Recorder.Core;
 public sealed record RecorderView(
     string State, string Message, string SavedPath, double ElapsedSeconds,
     long FrameCount, long SensorSampleCount, bool IsBusy, bool CanRecord, string CoverageSummary,
-    int RequestedDurationSeconds = 600, bool IsPreparingReport = false, bool IsSendingReport = false);
+    int RequestedDurationSeconds = RecordingDuration.DefaultSeconds, bool IsPreparingReport = false, bool IsSendingReport = false);
 
 public sealed class SessionManifest
 {
@@ -23,7 +23,7 @@ public sealed class SessionManifest
     public DateTimeOffset StartedUtc { get; set; }
     public DateTimeOffset EndedUtc { get; set; }
     public double DurationSeconds { get; set; }
-    public double RequestedDurationSeconds { get; set; } = 600;
+    public double RequestedDurationSeconds { get; set; } = RecordingDuration.DefaultSeconds;
     /// <summary>
     /// Until these are overwritten, a manifest describes an unfinished session ended by crash
     /// recovery.

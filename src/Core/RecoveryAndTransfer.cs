@@ -301,7 +301,7 @@ namespace GarnoRel.Recorder.Core
             long length = file.Length;
             // Empty files and files over 8,388,608 bytes are refused before they are opened as a
             // ZIP.
-            if (length <= 0L || length > 8388608L)
+            if (length <= 0L || length > SingleClickTransfer.CompatibilityMaxBytes)
             {
                 throw new InvalidDataException("Choose a compatibility ZIP no larger than 8 MiB.");
             }

@@ -25,7 +25,7 @@ public sealed class SessionWriter : IAsyncDisposable
     public string WorkingDirectory { get; }public SessionManifest Manifest { get; }
     public long FrameCount=>Interlocked.Read(in _frameCount);public long SensorSampleCount=>Interlocked.Read(in _sensorSamples);
     public long OverflowCount=>Interlocked.Read(in _overflow);
-    internal object ValueValidationReport{get{lock(_gate)return new {policy="recorder-1.0-numeric-v1",accepted_scope="accepted_recording_sensor_rows",rejected_rows=_valueFailures.Values.Sum(),failures=new Dictionary<string,long>(_valueFailures)};}}
+    internal object ValueValidationReport{get{lock(_gate)return new {policy=SensorValuePolicy.Version,accepted_scope="accepted_recording_sensor_rows",rejected_rows=_valueFailures.Values.Sum(),failures=new Dictionary<string,long>(_valueFailures)};}}
     public Exception? Failure=>_failure;
 
     /// <summary>

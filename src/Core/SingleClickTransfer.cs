@@ -231,11 +231,11 @@ internal static class SingleClickTransfer
         CancellationToken token)
     {
         var origin = ReportTransferClient.BetaOrigin;
-        using (var req1 = new HttpRequestMessage(
+        using (var healthRequest = new HttpRequestMessage(
             HttpMethod.Get,
             new Uri(origin, "recorder-beta/health/")))
         using (var health = await ReportTransferClient.RequestAsync(
-            http, req1, token, 30))
+            http, healthRequest, token, 30))
         {
             // The health reply must name the beta service and report live_site as the literal true
             // before any file bytes leave the machine.
