@@ -107,7 +107,7 @@ internal sealed partial class MainWindow
         int original = _controller.DurationMinutes;
         var choices = new List<object>();
         bool chosen = _duration.Items.Count == 60 && Equals(_duration.Items[0], 1) && Equals(_duration.Items[59], 60);
-        foreach (int minutes in new[] { 1, 60, original })
+        foreach (int minutes in new[] { RecordingDuration.MinimumMinutes, RecordingDuration.MaximumMinutes, original })
         {
             _duration.SelectedItem = minutes;
             await Settle();
@@ -178,9 +178,8 @@ internal sealed partial class MainWindow
         await Settle();
         string png = Path.Combine(root, "layout.png");
         var (width, height) = Capture(png);
-        var view = _controller.View;
         return new { ok = width > 1 && height > 1 && _readiness.Children.Count > 0, mode = "real_window_layout", png, width, height,
-            state = view.State, readinessRows = _readiness.Children.Count, dashboardShown = _dashboard.Children.Count > 0, recordShown = _record.IsVisible };
+            state = _controller.View.State, readinessRows = _readiness.Children.Count, dashboardShown = _dashboard.Children.Count > 0, recordShown = _record.IsVisible };
     }
 
     // Changed refreshes are queued at normal priority, so this empty action at background priority

@@ -119,7 +119,7 @@ internal static class RecordingReadiness
         {
             var have = new List<string>();
             var missing = new List<string>();
-            foreach (var (id, label) in checks)
+            foreach (var (type, label) in checks)
             {
                 // A prefix without '/' also matches its child paths: "memory" matches "memory/0".
                 // A path such as "gpu/0" matches only itself.
@@ -127,7 +127,7 @@ internal static class RecordingReadiness
                     (s.HardwareId.Equals(prefix, StringComparison.OrdinalIgnoreCase) ||
                      (!prefix.Contains('/') &&
                       s.HardwareId.StartsWith(prefix + "/", StringComparison.OrdinalIgnoreCase))) &&
-                    s.Type == id).ToArray();
+                    s.Type == type).ToArray();
                 // One usable reading is enough to mark the label as available.
                 if (matches.Any(s => s.Status == "ok" && s.Value is { } v && double.IsFinite(v)))
                 {

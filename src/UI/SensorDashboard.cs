@@ -37,16 +37,16 @@ internal static class SensorDashboard
         var cpus = hardware.Where(h => h.HardwareId.StartsWith("cpu/", StringComparison.Ordinal)).ToArray();
         foreach (var h in cpus) Add("PROCESSOR", h.HardwareId, h.Name);
         if (cpus.Length == 0) cards.Add(new Card("PROCESSOR", device.Cpu, "No sensor device matched to this processor.", []));
-        var live = adapters.ToList();
+        var unmatched = adapters.ToList();
         foreach (var h in hardware.Where(h => h.HardwareId.StartsWith("gpu/", StringComparison.Ordinal)))
         {
             Add("GRAPHICS", h.HardwareId, h.Name);
             // Each matched sensor removes one name, so duplicate adapter names are consumed one by
             // one. Only leftover names get placeholder cards.
-            int index = live.FindIndex(n => n.Equals(h.Name, StringComparison.OrdinalIgnoreCase));
-            if (index >= 0) live.RemoveAt(index);
+            int index = unmatched.FindIndex(n => n.Equals(h.Name, StringComparison.OrdinalIgnoreCase));
+            if (index >= 0) unmatched.RemoveAt(index);
         }
-        foreach (var name in live) cards.Add(new Card("GRAPHICS", name, "Windows lists this adapter. No sensor device matched its name.", []));
+        foreach (var name in unmatched) cards.Add(new Card("GRAPHICS", name, "Windows lists this adapter. No sensor device matched its name.", []));
         // This placeholder appears only when neither a sensor nor an adapter produced a graphics
         // card.
         if (!cards.Any(c => c.Type == "GRAPHICS")) cards.Add(new Card("GRAPHICS", device.Gpu, "No matched graphics sensor device.", []));
@@ -59,22 +59,22 @@ internal static class SensorDashboard
 
         // Builds one tile from readings of this hardware, kind and unit. Only sensors named in the
         // preferred list are candidates, and earlier names in that list win.
-        Tile Tile(string group, string kind, string unit, string label, string[] preferred)
+        Tile Tile(string hardwareId, string kind, string unit, string label, string[] preferred)
         {
-            var matches = readings.Where(r => r.HardwareId == group && r.Type == kind && r.Unit == unit).ToArray();
-            bool preferredName(string name) => preferred.Contains(name, StringComparer.OrdinalIgnoreCase);
-            var best = matches.Where(r => preferredName(r.Name)).ToArray();
+            var matches = readings.Where(r => r.HardwareId == hardwareId && r.Type == kind && r.Unit == unit).ToArray();
+            bool IsPreferred(string name) => preferred.Contains(name, StringComparer.OrdinalIgnoreCase);
+            var preferredMatches = matches.Where(r => IsPreferred(r.Name)).ToArray();
             // Preferred-list position comes first, then name, then sensor id, so equal candidates
             // always resolve to the same sensor.
-            var reading = best.Where(r => r.Status == "ok" && r.Value is { } value && SensorValuePolicy.Failure(kind, value) is null)
+            var reading = preferredMatches.Where(r => r.Status == "ok" && r.Value is { } value && SensorValuePolicy.Failure(kind, value) is null)
                 .OrderBy(r => Array.FindIndex(preferred, n => n.Equals(r.Name, StringComparison.OrdinalIgnoreCase)) is var i && i >= 0 ? i : int.MaxValue)
                 .ThenBy(r => r.Name, StringComparer.OrdinalIgnoreCase).ThenBy(r => r.SensorId, StringComparer.Ordinal)
                 .FirstOrDefault();
             // A denied-permission status is reported ahead of a missing driver. For load, "No
             // overall reading" means usable load sensors exist but none has a preferred name.
-            if (reading is null) return new Tile(label, "—", best.Any(r => r.Status == "permission_denied") ? "Access denied"
-                : best.Any(r => r.Status == "driver_missing") ? "Driver unavailable"
-                : kind == "load" && matches.Any(r => r.Status == "ok" && !preferredName(r.Name)) ? "No overall reading" : "No reading");
+            if (reading is null) return new Tile(label, "—", preferredMatches.Any(r => r.Status == "permission_denied") ? "Access denied"
+                : preferredMatches.Any(r => r.Status == "driver_missing") ? "Driver unavailable"
+                : kind == "load" && matches.Any(r => r.Status == "ok" && !IsPreferred(r.Name)) ? "No overall reading" : "No reading");
             // For example, C gives " °C", % gives "%" and W gives " W".
             string suffix = unit == "C" ? " °C" : unit == "%" ? "%" : " " + unit;
             // The label follows the sensor that supplied the value, so a fallback such as hot spot

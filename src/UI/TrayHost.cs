@@ -69,9 +69,9 @@ public sealed class TrayHost : IDisposable
             using var brush = new SolidBrush(color);
             graphics.FillEllipse(brush, 1, 1, 30, 30);
             using var font = new Font("Segoe UI", 18, FontStyle.Bold, GraphicsUnit.Pixel);
-            using var text = new SolidBrush(Color.White);
+            using var textBrush = new SolidBrush(Color.White);
             using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-            graphics.DrawString(mark, font, text, new RectangleF(0, 0, 32, 31), format);
+            graphics.DrawString(mark, font, textBrush, new RectangleF(0, 0, 32, 31), format);
         }
         // GetHicon creates an unmanaged handle that FromHandle does not own. The clone lets the
         // handle be destroyed at once.
