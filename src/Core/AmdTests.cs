@@ -202,9 +202,9 @@ internal static class AmdTests {
         using var source = new AmdLimitSource(driver);
         var summary = new SensorSessionSummary();
         var compatibility = new CompatibilityBuilder();
-        string retainedHeader = "Application,ProcessID,SwapChainAddress,CPUStartQPC";
+        string frameHeader = "Application,ProcessID,SwapChainAddress,CPUStartQPC";
         string fixtureRoot = Path.Combine(root, "amd-synthetic");
-        await using var writer = new SessionWriter(Path.Combine(fixtureRoot, "work"), manifest, device, retainedHeader);
+        await using var writer = new SessionWriter(Path.Combine(fixtureRoot, "work"), manifest, device, frameHeader);
         IReadOnlyList<SensorReading> sensors = Array.Empty<SensorReading>();
         writer.Event("recording_start", "SYNTHETIC AMD fixture; no physical device", manifest.Timing.RecordingStartQpc);
         for (int poll = 0; poll < 4; poll++) {

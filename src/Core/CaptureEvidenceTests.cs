@@ -43,13 +43,13 @@ internal static class CaptureEvidenceTests
         // A fresh name per run avoids matching another live session.
         string name = "GarnoRel-" + Guid.NewGuid().ToString("N");
         var unready = await EtwLossQuery.ObserveAsync(name, false, seam, 500);
-        var anonymous = await EtwLossQuery.ObserveAsync(
+        var foreign = await EtwLossQuery.ObserveAsync(
             "NT Kernel Logger", true, seam, 500);
         // The seam must stay uncalled both for an unready session and for a name the recorder did
         // not create.
         assert(
             calls == 0 && unready.EventsLost is null
-            && anonymous.State == "not_attempted",
+            && foreign.State == "not_attempted",
             "etw_query_requires_ready_owned_helper_name");
         var observed = await EtwLossQuery.ObserveAsync(name, true, seam, 500);
         assert(calls == 1 && observed == zero,
@@ -70,19 +70,19 @@ internal static class CaptureEvidenceTests
             assert(timeout.State == "query_timeout" && timeout.EventsLost is null,
                 "etw_query_timeout_cannot_become_measured_zero");
 
-            AcquisitionTiming neverPolled = new();
+            AcquisitionTiming timing = new();
             var empty = JsonSerializer.SerializeToElement<object>(
-                neverPolled.Report, RecorderJson.Options);
+                timing.Report, RecorderJson.Options);
             assert(empty.GetProperty("maximum_foreground_local_call_gap100ns").ValueKind
                 == JsonValueKind.Null,
                 "acquisition_no_poll_is_unknown_not_zero");
-            neverPolled.Poll(100);
-            neverPolled.Poll(200);
-            neverPolled.Poll(750);
-            neverPolled.Batch(150, 180);
-            neverPolled.Batch(250, 400);
+            timing.Poll(100);
+            timing.Poll(200);
+            timing.Poll(750);
+            timing.Batch(150, 180);
+            timing.Batch(250, 400);
             var measured = JsonSerializer.SerializeToElement<object>(
-                neverPolled.Report, RecorderJson.Options);
+                timing.Report, RecorderJson.Options);
             // Poll gaps are 100 and 550, so the maximum is 550. Batch spans are 30 and 150, so the
             // maximum is 150. Freshness stays null because no sensor age is ever supplied.
             assert(measured.GetProperty("maximum_foreground_local_call_gap100ns").GetInt64() == 550

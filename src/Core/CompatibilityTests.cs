@@ -139,11 +139,11 @@ internal static class CompatibilityTests
         using (var archive = ZipFile.OpenRead(check.Path))
             assert(archive.Entries.Count == 2 && archive.GetEntry("compatibility.json") is not null &&
                    archive.GetEntry("README.txt") is not null, "compat_export_is_separate_two_file_report_not_game_session");
-        var overwritten = false;
+        var overwriteRefused = false;
         // Saving again to the same path must throw IOException instead of replacing the first
         // report.
         try { CompatibilityCheck.Save(path, amdReport); }
-        catch (IOException) { overwritten = true; }
-        assert(overwritten, "compat_never_overwrites_existing_report");
+        catch (IOException) { overwriteRefused = true; }
+        assert(overwriteRefused, "compat_never_overwrites_existing_report");
     }
 }

@@ -271,18 +271,18 @@ internal static class DurableDeliveryTests
         {
             RefusePost = true, Expires = DateTimeOffset.UtcNow.AddDays(30)
         };
-        using var http2 = new HttpClient(retryHandler);
+        using var retryHttp = new HttpClient(retryHandler);
         assert(await Reject<HttpRequestException>(() =>
-            SingleClickTransfer.SendBetaCoreAsync(http2, fresh, game, check,
+            SingleClickTransfer.SendBetaCoreAsync(retryHttp, fresh, game, check,
                 _ => { }, t, true)), "delivery_v4_uncertain_precommit");
         var pending = fresh.Latest()!;
         // Changing the file after the failed attempt means a GET-only check must return null, and
         // a resume must refuse to replay it.
         await File.AppendAllTextAsync(check, "different");
-        assert(await SingleClickTransfer.CheckExistingCoreAsync(http2, fresh, pending, t)
+        assert(await SingleClickTransfer.CheckExistingCoreAsync(retryHttp, fresh, pending, t)
             is null && retryHandler.Posts == 1, "delivery_v4_explicit_check_is_get_only");
         assert(await Reject<InvalidDataException>(() =>
-            SingleClickTransfer.ResumeCoreAsync(http2, fresh, pending,
+            SingleClickTransfer.ResumeCoreAsync(retryHttp, fresh, pending,
                 _ => { }, t, true)) && retryHandler.Posts == 1,
             "delivery_v4_changed_files_never_replayed");
         // This restores the exact 123 bytes first recorded, so the replay matches and must reuse
@@ -291,7 +291,7 @@ internal static class DurableDeliveryTests
         retryHandler.RefusePost = false;
         // A new store with the default clock confirms about three days after the entry was created
         // under the fixed clock. CreatedAt must still equal start.
-        var retried = await SingleClickTransfer.ResumeCoreAsync(http2,
+        var retried = await SingleClickTransfer.ResumeCoreAsync(retryHttp,
             new DeliveryStore(Path.Combine(scratch, "uncertain")), pending, _ => { }, t, true);
         assert(retryHandler.Posts == 2 && retryHandler.Id == retried.Id,
             "delivery_v4_uncommitted_attempt_replays_original_bytes_same_key");
@@ -301,7 +301,7 @@ internal static class DurableDeliveryTests
         assert(delayed.Entry.CreatedAt == start && confirmedAt > start.AddDays(2)
             && delayed.Receipt?.Id == retried.Id
             && delayed.Receipt.ExpiresAt == retryHandler.Expires
-            && (await PrivateReportClient.GetAsync(delayed.Receipt, http2, t)).State == "pending"
+            && (await PrivateReportClient.GetAsync(delayed.Receipt, retryHttp, t)).State == "pending"
             && retryHandler.Posts == 2,
             "delivery_v4_three_day_offline_retry_survives_restart_with_full_server_retention");
         // Confirm runs synchronously inside the lambda, so its throw comes out of action() within
@@ -324,15 +324,15 @@ internal static class DurableDeliveryTests
         // Leaving "gameplay" out of the accepted list must fail the send and leave no confirmed
         // receipt.
         using var partialHandler = new Handler { WrongReceipt = true };
-        using var http3 = new HttpClient(partialHandler);
+        using var partialHttp = new HttpClient(partialHandler);
         assert(await Reject<InvalidDataException>(() =>
-                SingleClickTransfer.SendBetaCoreAsync(http3, partialStore, game, check,
+                SingleClickTransfer.SendBetaCoreAsync(partialHttp, partialStore, game, check,
                     _ => { }, t, true))
             && partialStore.Latest()?.Receipt is null,
             "delivery_v4_partial_receipt_not_confirmed");
         partialHandler.State = "compatibility_only";
         assert(await Reject<InvalidDataException>(() =>
-                SingleClickTransfer.CheckExistingCoreAsync(http3, partialStore,
+                SingleClickTransfer.CheckExistingCoreAsync(partialHttp, partialStore,
                     partialStore.Latest()!, t))
             && partialStore.Latest()?.Receipt is null,
             "delivery_v4_status_recovery_rejects_missing_game");
@@ -340,9 +340,9 @@ internal static class DurableDeliveryTests
         // 33,554,433 is one byte over 32 × 1024 × 1024. Posts must stay at 2, so the size check
         // happens before any request.
         using (var oversize = File.Create(oversized))
-            oversize.SetLength(33_554_433);
+            oversize.SetLength(SingleClickTransfer.BetaGameplayMaxBytes + 1);
         assert(await Reject<InvalidDataException>(() =>
-                SingleClickTransfer.SendBetaCoreAsync(http2, fresh, oversized, check,
+                SingleClickTransfer.SendBetaCoreAsync(retryHttp, fresh, oversized, check,
                     _ => { }, t, true))
             && retryHandler.Posts == 2,
             "delivery_v4_size_checked_before_transport");

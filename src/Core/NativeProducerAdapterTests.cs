@@ -333,8 +333,8 @@ internal static class NativeProducerAdapterTests
         bool fullBinaryRejected = false;
         // The preflight runs only when the build carries a producer hash. Otherwise the summary
         // reports false.
-        string? authenticatedFullBinary = BuildInfo.OwnerProducerSha256;
-        if (authenticatedFullBinary is not null)
+        string? ownerProducerSha256 = BuildInfo.OwnerProducerSha256;
+        if (ownerProducerSha256 is not null)
         {
             string fullSession = "GarnoRel-" + Guid.NewGuid().ToString("N");
             using var fullPipe = new OwnerEvidencePipe(
@@ -344,7 +344,7 @@ internal static class NativeProducerAdapterTests
                 BuildInfo.OwnerAdapterEvidence
             );
             // The binary is verified against the build hash before it is launched.
-            DependencyPaths.Verify(DependencyPaths.OwnerProducerPath, authenticatedFullBinary);
+            DependencyPaths.Verify(DependencyPaths.OwnerProducerPath, ownerProducerSha256);
             var startInfo = new ProcessStartInfo(DependencyPaths.OwnerProducerPath)
             {
                 UseShellExecute = false,
@@ -379,7 +379,7 @@ internal static class NativeProducerAdapterTests
                 fullPipe.BindHelper(
                     fullProcess,
                     DependencyPaths.OwnerProducerPath,
-                    authenticatedFullBinary
+                    ownerProducerSha256
                 );
                 await fullPipe.AuthenticateAsync();
                 assertions.Add("full_presentmon_binary_authenticated_before_session_creation");
@@ -392,7 +392,7 @@ internal static class NativeProducerAdapterTests
                     Path.Combine(root, "full-binary-preflight.json"),
                     new
                     {
-                        helper_sha256 = authenticatedFullBinary,
+                        helper_sha256 = ownerProducerSha256,
                         helper_exit_code = fullProcess.ExitCode,
                         startup_stdout = await fullStdout,
                         startup_stderr = await fullStderr,

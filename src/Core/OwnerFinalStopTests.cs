@@ -37,7 +37,7 @@ internal static class OwnerFinalStopTests
         var once = final();
         // The delegate receives the handle (42) and runs once; the second call returns the same
         // cached receipt without invoking its delegate.
-        var first = once.StopOnce(_ => { calls++; seen = _; return new NativeFinalStop(0, 200, 210, 0, 2, uint.MaxValue, true, false); }, () => 200)!;
+        var first = once.StopOnce(handle => { calls++; seen = handle; return new NativeFinalStop(0, 200, 210, 0, 2, uint.MaxValue, true, false); }, () => 200)!;
         var second = once.StopOnce(_ => throw new Exception("must not retry"), () => 220)!;
         assert(calls == 1 && seen == 42 && ReferenceEquals(first, second), "final_stop_handle_only_exactly_once_cached_receipt");
         assert(first.Win32Status == 0 && first.EventsLost == 0 && first.LogBuffersLost == 2
@@ -58,9 +58,9 @@ internal static class OwnerFinalStopTests
         }
         // A null counter on success, or a second timestamp (189) earlier than the first (190),
         // makes the status and counters unknown.
-        var zero = final().StopOnce(_ => new NativeFinalStop(0, 200, 210, null, 0, 0, true, true), () => 200)!;
+        var nullCounter = final().StopOnce(_ => new NativeFinalStop(0, 200, 210, null, 0, 0, true, true), () => 200)!;
         var skew = final().StopOnce(_ => new NativeFinalStop(0, 190, 189, 0, 0, 0, true, true), () => 200)!;
-        assert(zero.Win32Status is null && zero.EventsLost is null
+        assert(nullCounter.Win32Status is null && nullCounter.EventsLost is null
             && skew.Win32Status is null && skew.EventsLost is null,
             "final_stop_malformed_success_or_clock_is_unknown");
         calls = 0;
@@ -68,7 +68,7 @@ internal static class OwnerFinalStopTests
         // A throwing stop still uses up the single attempt, so the later call must not run its
         // delegate.
         var thrown = boundary.StopOnce(_ => { calls++; throw new IOException(); }, () => 200)!;
-        boundary.StopOnce(_ => { calls++; seen = _; return new NativeFinalStop(0, 200, 210, 0, 2, uint.MaxValue, true, false); }, () => 220);
+        boundary.StopOnce(handle => { calls++; seen = handle; return new NativeFinalStop(0, 200, 210, 0, 2, uint.MaxValue, true, false); }, () => 220);
         assert(calls == 1 && thrown.Win32Status is null && thrown.EventsLost is null,
             "final_stop_exception_no_retry_or_invented_counter");
 

@@ -19,7 +19,7 @@ internal static class PlayerFeedbackTests
             new Uri($"{ReportTransferClient.BetaOrigin}recorder-beta/results/{id:D}/#{key}"), DateTimeOffset.UtcNow.AddDays(1));
         using var handler = new Handler(id.ToString("D"), key);
         using var client = new HttpClient(handler);
-        var draft = new PlayerAnswer("partly", "Synthetic ðŸŽ®");
+        var draft = new PlayerAnswer("partly", "Synthetic 🎮");
         var saved = await PlayerFeedbackClient.SaveAsync(receipt, draft, client, CancellationToken.None);
         // Record equality compares Answer and Comment by value.
         assert(saved == draft && handler.Calls == 1, "player_feedback_sends_only_choice_comment_with_report_capability");
@@ -69,7 +69,7 @@ internal static class PlayerFeedbackTests
             var body = await request.Content.ReadFromJsonAsync<Dictionary<string, string?>>(cancel);
             // The payload must hold exactly the two keys, with these values.
             if (body?.Count != 2 || body["answer"] != "partly"
-                || body["comment"] != "Synthetic ðŸŽ®")
+                || body["comment"] != "Synthetic 🎮")
                 throw new Exception("Unexpected feedback payload.");
             return new HttpResponseMessage(HttpStatusCode.OK)
             {
@@ -77,7 +77,7 @@ internal static class PlayerFeedbackTests
                 {
                     schema = "garnorel.recorder.feedback.v1",
                     id = WrongId ? Guid.NewGuid().ToString("D") : id,
-                    feedback = new { answer = "partly", comment = "Synthetic ðŸŽ®" }
+                    feedback = new { answer = "partly", comment = "Synthetic 🎮" }
                 })
             };
         }

@@ -15,15 +15,15 @@ internal static class ProducerAdapterTests
     internal static async Task RunAsync(Action<bool, string> assert, string root)
     {
         GpuRetentionTests.Run(assert);
-        var shutdown = new Dictionary<string, object?> { ["schema"] = "garnorel.recorder.shutdown.v1", ["process_trace_status"] = 0, ["consumer_joined"] = true, ["final_output_pass"] = true, ["output_joined"] = true, ["stdout_write_error"] = 0, ["stdout_flush_result"] = 0, ["stdout_close_result"] = 0 }; Force(ref shutdown);
+        var shutdown = new Dictionary<string, object?> { ["schema"] = "garnorel.recorder.shutdown.v1", ["process_trace_status"] = 0, ["consumer_joined"] = true, ["final_output_pass"] = true, ["output_joined"] = true, ["stdout_write_error"] = 0, ["stdout_flush_result"] = 0, ["stdout_close_result"] = 0 }; ValidateShutdown(ref shutdown);
         assert(true, "shutdown_v2_observed_success_contract");
         // A -1 flush or close result must still pass validation but be reported as a failure; each
         // field is reset to 0 before the next case.
-        foreach (string six in new[] { "stdout_flush_result", "stdout_close_result" }) { shutdown[six] = -1; Force(ref shutdown); assert(OwnerEvidencePipe.ShutdownHasFailure(JsonSerializer.SerializeToElement(shutdown)), "shutdown_v2_preserves_failure_" + six); shutdown[six] = 0; }
+        foreach (string field in new[] { "stdout_flush_result", "stdout_close_result" }) { shutdown[field] = -1; ValidateShutdown(ref shutdown); assert(OwnerEvidencePipe.ShutdownHasFailure(JsonSerializer.SerializeToElement(shutdown)), "shutdown_v2_preserves_failure_" + field); shutdown[field] = 0; }
         // A null close result counts as an incomplete report and must throw.
-        shutdown["stdout_close_result"] = null; try { Force(ref shutdown); assert(false, "shutdown_v2_partial_close_rejected"); } catch (InvalidDataException) { assert(true, "shutdown_v2_partial_close_rejected"); }
+        shutdown["stdout_close_result"] = null; try { ValidateShutdown(ref shutdown); assert(false, "shutdown_v2_partial_close_rejected"); } catch (InvalidDataException) { assert(true, "shutdown_v2_partial_close_rejected"); }
         // A close result reported while consumer_joined is false must be rejected.
-        shutdown["stdout_close_result"] = 0; shutdown["consumer_joined"] = false; try { Force(ref shutdown); assert(false, "shutdown_v2_close_before_join_rejected"); } catch (InvalidDataException) { assert(true, "shutdown_v2_close_before_join_rejected"); }
+        shutdown["stdout_close_result"] = 0; shutdown["consumer_joined"] = false; try { ValidateShutdown(ref shutdown); assert(false, "shutdown_v2_close_before_join_rejected"); } catch (InvalidDataException) { assert(true, "shutdown_v2_close_before_join_rejected"); }
 
         assert(DxgiInventoryProducer.LayoutSupported, "dxgi_native_desc1_x64_layout_312_luid_offset_296");
         var dxgi = new FakeDxgi();
@@ -71,28 +71,28 @@ internal static class ProducerAdapterTests
             using var pipe = new OwnerEvidencePipe(session, 42, false);
             pipe.BindHelper(process, image, digest);
             using var client = new NamedPipeClientStream(".", pipe.PipeName, PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
-            using var wire = new CancellationTokenSource(5000);
+            using var deadline = new CancellationTokenSource(5000);
             // Authentication is started before the client connects so the server side is already
             // waiting.
-            var authenticate = pipe.AuthenticateAsync(wire.Token);
-            await client.ConnectAsync(2000, wire.Token);
+            var authenticate = pipe.AuthenticateAsync(deadline.Token);
+            await client.ConnectAsync(2000, deadline.Token);
             var hello = new { schema = "garnorel.recorder.owner-ipc.v1", command = "hello", nonce = scenario == "wrong_nonce" ? Guid.NewGuid() : pipe.Nonce, owner = pipe.Owner, pid = Environment.ProcessId, session_id = session };
-            await OwnerEvidencePipe.WriteFrameAsync(client, JsonSerializer.SerializeToUtf8Bytes(hello), wire.Token);
+            await OwnerEvidencePipe.WriteFrameAsync(client, JsonSerializer.SerializeToUtf8Bytes(hello), deadline.Token);
             if (scenario == "wrong_nonce")
             {
                 try { await authenticate; assert(false, "wrong nonce accepted"); } catch (InvalidDataException) { assert(true, "owner_ipc_wrong_nonce_never_arms"); }
                 continue;
             }
             await authenticate;
-            var observedArm = await OwnerEvidencePipe.ReadFrameAsync(client, wire.Token);
+            var observedArm = await OwnerEvidencePipe.ReadFrameAsync(client, deadline.Token);
             // The arm frame is compared byte for byte, so property order and nonce formatting are
             // part of the contract.
             assert(Encoding.UTF8.GetString(observedArm) == "{\"schema\":\"garnorel.recorder.owner-ipc.v1\",\"command\":\"arm\",\"nonce\":\"" + pipe.Nonce + "\"}", "owner_ipc_native_command_encoding_" + scenario);
             // A repeated stop request must not disturb the exchange; exactly one stop frame is
             // read afterwards.
-            await pipe.RequestStopAsync(wire.Token);
-            await pipe.RequestStopAsync(wire.Token);
-            var observedStop = await OwnerEvidencePipe.ReadFrameAsync(client, wire.Token);
+            await pipe.RequestStopAsync(deadline.Token);
+            await pipe.RequestStopAsync(deadline.Token);
+            var observedStop = await OwnerEvidencePipe.ReadFrameAsync(client, deadline.Token);
             using (var command = OwnerEvidencePipe.Parse(observedStop)) assert(command.RootElement.GetProperty("command").GetString() == "stop", "owner_ipc_stop_command_" + scenario);
             var receipt = OwnerFinalStop.FromCreatedHandle(0, 42, session, pipe.Owner, pipe.Nonce, 9000, "owner-stop").StopOnce(_ => new NativeFinalStop(0, 14000, 14001, 0, 2, 3, false, false), () => 14000);
             // The receipt is altered after StopOnce produced it, and that altered receipt must be
@@ -101,8 +101,8 @@ internal static class ProducerAdapterTests
             // Each failing scenario changes one field: target 43 instead of the bound 42, or an
             // adapter LUID the helper supplies.
             var final = new { schema = "garnorel.recorder.owner-ipc.v1", command = "final", nonce = pipe.Nonce, owner = pipe.Owner, pid = Environment.ProcessId, session_id = session, receipt, observation = new { provenance = "present_submission_context_only", status = "unknown", decision_shape_token = 0, flag0_mask = 0, candidates = new[] { new { record_id = 10100, target_process_id = scenario == "wrong_target" ? 43 : 42, native_context_handle = "0x1", device_context_id = "context-1", native_adapter_id = "adapter-1", adapter_luid = scenario == "fake_luid" ? "0000000000000001" : null } } } };
-            var receiving = pipe.ReadFinalAsync(wire.Token, 15);
-            await OwnerEvidencePipe.WriteFrameAsync(client, JsonSerializer.SerializeToUtf8Bytes(final, RecorderJson.Options), wire.Token);
+            var receiving = pipe.ReadFinalAsync(deadline.Token, 15);
+            await OwnerEvidencePipe.WriteFrameAsync(client, JsonSerializer.SerializeToUtf8Bytes(final, RecorderJson.Options), deadline.Token);
             if (scenario == "success")
             {
                 successful = await receiving;
@@ -124,7 +124,7 @@ internal static class ProducerAdapterTests
     /// <summary>
     /// Throws InvalidDataException when the serialized shutdown report fails validation.
     /// </summary>
-    private static void Force(ref Dictionary<string, object?> value) => OwnerEvidencePipe.ValidateShutdown(JsonSerializer.SerializeToElement(value));
+    private static void ValidateShutdown(ref Dictionary<string, object?> value) => OwnerEvidencePipe.ValidateShutdown(JsonSerializer.SerializeToElement(value));
     private sealed class FakeDxgi : IDxgiInventoryApi
     {
         internal int Count = 2, Described, FailDescription = -1;
@@ -134,7 +134,7 @@ internal static class ProducerAdapterTests
         /// Past Count this returns a failing HRESULT and a zero adapter, which ends enumeration.
         /// </summary>
         public int Enumerate(nint factory, uint index, out nint adapter)
-        { adapter = (long)index < Count ? (nint)(index + 10) : 0; return (long)index < Count ? 0 : unchecked((int)0x887A0002); }
+        { adapter = index < Count ? (nint)(index + 10) : 0; return index < Count ? 0 : DxgiInventoryProducer.NotFound; }
         public int Describe(nint adapter, out DxgiInventoryProducer.Description description)
         {
             description = new() { LuidHigh = -1, LuidLow = (uint)adapter.ToInt64(), VendorId = 0x10DE, DeviceId = 0x1234, Name = "not exported" };

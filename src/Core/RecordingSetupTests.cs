@@ -40,18 +40,18 @@ static class RecordingSetupTests
         var serializedTarget = JsonSerializer.Serialize(original, RecorderJson.Options);
         // The installation path is used for matching but must not appear in the saved JSON.
         assert(!serializedTarget.Contains("executable_path"), "target_installation_path_never_exported");
-        var record = new TargetProcess(21, "RainbowSix.exe", original.StartedUtc) { ExecutablePath = @"C:\Games\RainbowSix.exe" };
-        var unrelatedRecord = new TargetProcess(22, "cs2.exe", original.StartedUtc) { ExecutablePath = @"C:\Other\cs2.exe" };
-        assert(NextRecordingTarget.Find(new[] { original, record, unrelatedRecord }, original) == original,
+        var game = new TargetProcess(21, "RainbowSix.exe", original.StartedUtc) { ExecutablePath = @"C:\Games\RainbowSix.exe" };
+        var unrelatedGame = new TargetProcess(22, "cs2.exe", original.StartedUtc) { ExecutablePath = @"C:\Other\cs2.exe" };
+        assert(NextRecordingTarget.Find(new[] { original, game, unrelatedGame }, original) == original,
             "record_again_prefers_same_running_manual_game_even_with_other_candidates");
-        assert(NextRecordingTarget.Find(new[] { record }, record) == record,
+        assert(NextRecordingTarget.Find(new[] { game }, game) == game,
             "record_again_accepts_same_pid_without_relaunch");
         assert(NextRecordingTarget.Find(new[] { startedReplacement }, original) == startedReplacement,
             "record_again_retains_existing_path_matching_policy");
-        assert(NextRecordingTarget.Find(new[] { unrelatedRecord }, record) is null,
+        assert(NextRecordingTarget.Find(new[] { unrelatedGame }, game) is null,
             "record_again_does_not_switch_to_an_unrelated_game");
-        assert(NextRecordingTarget.Find(new[] { record, unrelatedRecord }, null) is null &&
-            NextRecordingTarget.Find(new[] { record }, null) == record,
+        assert(NextRecordingTarget.Find(new[] { game, unrelatedGame }, null) is null &&
+            NextRecordingTarget.Find(new[] { game }, null) == game,
             "initial_automatic_selection_policy_unchanged");
         now = 0;
         var captures = new List<FakeCapture>();
@@ -121,12 +121,12 @@ static class RecordingSetupTests
         foreach (var stall in new[] { true, false })
         {
             now = 0;
-            FakeCapture? hidden = null;
+            FakeCapture? capture = null;
             // Only the foreground case reports a different foreground pid. Only the stall case
             // gaps the frames.
             var resetting = new GamePreparation(_ => original, _ => true, () => !stall && now >= 5 && now < 8 ? 0 : 1,
-                () => hidden = new FakeCapture(() => now, double.PositiveInfinity, time => !stall || time < 5 || time >= 9),
-                () => now, _ => { now += 0.25; hidden?.Pump(); return Task.CompletedTask; });
+                () => capture = new FakeCapture(() => now, double.PositiveInfinity, time => !stall || time < 5 || time >= 9),
+                () => now, _ => { now += 0.25; capture?.Pump(); return Task.CompletedTask; });
             var result = await resetting.WaitAsync(original, _ => { }, _ => { }, CancellationToken.None);
             // In the stall case, frames stop between 5 s and 9 s, so stability restarts at 9 s and
             // finishes at 24 s or later. In the foreground case, the foreground pid is 0 between 5
@@ -176,10 +176,10 @@ static class RecordingSetupTests
         // Zero, all ones and an implausibly high raw value all decode to missing.
         assert(AsusFanSource.Decode(0u) is null && AsusFanSource.Decode(uint.MaxValue) is null && AsusFanSource.Decode(65791u) is null,
             "asus_absence_sentinel_and_implausible_speed_missing");
-        var absent = new SensorSessionSummary();
+        var historyOnly = new SensorSessionSummary();
         // A thermal history reading of 1 must not show CPU thermal as active.
-        absent.Observe(new[] { new SensorReading(1, "cpu/0/intel/thermal_history", "cpu/0", "CPU package thermal status history since reset or clear", "factor", "ratio", 1, "ok", "Intel architectural MSR/PawnIO/LHM-0.9.6") });
-        assert(absent.Text.Contains("CPU thermal: unavailable"), "saved_summary_excludes_preexisting_sticky_history");
+        historyOnly.Observe(new[] { new SensorReading(1, "cpu/0/intel/thermal_history", "cpu/0", "CPU package thermal status history since reset or clear", "factor", "ratio", 1, "ok", "Intel architectural MSR/PawnIO/LHM-0.9.6") });
+        assert(historyOnly.Text.Contains("CPU thermal: unavailable"), "saved_summary_excludes_preexisting_sticky_history");
     }
     sealed class FakeCapture : IFrameCapture
     {

@@ -132,7 +132,7 @@ internal static class SensorValuePolicyTests
                 Status = i < cases.Length ? cases[i].Failure == null ? cases[i].Status : "failed" :
                     sequence[i - cases.Length] is >= 0 and <= 100 ? "ok" : "failed",
                 Value = i < cases.Length ? cases[i].Failure == null && cases[i].Status == "ok" ? cases[i].Input : null :
-                    sequence[i - cases.Length] is >= 0 and <= 100 ? (double?)sequence[i - cases.Length] : null
+                    sequence[i - cases.Length] is >= 0 and <= 100 ? sequence[i - cases.Length] : null
             }).ToArray();
             if (useCollector) SensorCollector.NormalizeReadings(rows);
             writer.Sensors(rows);
