@@ -58,7 +58,7 @@ internal static class SensorValuePolicy
 /// </summary>
 public static class SensorSetup
 {
-    public const string PawnIOSha256 =
+    public const string PawnInstallerSha256 =
         "1f519a22e47187f70a1379a48ca604981c4fcf694f4e65b734aaa74a9fba3032";
 
     public static async Task RunAsync()
@@ -71,7 +71,7 @@ public static class SensorSetup
         using (var fs = File.OpenRead(installer))
         {
             var actual = Convert.ToHexString(SHA256.HashData(fs));
-            if (!actual.Equals(PawnIOSha256, StringComparison.OrdinalIgnoreCase))
+            if (!actual.Equals(PawnInstallerSha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException(
                     "Sensor installer integrity verification failed. Download a fresh Recorder package.");
         }
